@@ -176,7 +176,7 @@ namespace Telvovio.Support.AdtScriptEngine
         {
             if (_database.Connected && _logovat)
             {
-                if (a_command.command_base_type == GAdtCommand.CommandBaseTypeEnum.Adt)
+                if (a_command.command_base_type == GAdtCommand.CommandBaseTypeEnum.adt)
                 {
                     if (!((a_command.command_text_sql ?? " ").Contains("gintgdl", StringComparison.InvariantCultureIgnoreCase)))
                     {
@@ -245,7 +245,7 @@ namespace Telvovio.Support.AdtScriptEngine
         {
             if (_database.Connected && _logovat)
             {
-                if (a_command.command_base_type == GAdtCommand.CommandBaseTypeEnum.Adt)
+                if (a_command.command_base_type == GAdtCommand.CommandBaseTypeEnum.adt)
                 {
                     if (!((a_command.command_text_sql ?? " ").Contains("gintgdl", StringComparison.InvariantCultureIgnoreCase)))
                     {

@@ -60,7 +60,7 @@ namespace Telvovio.Support.AdtScriptEngine
 
                 // The message is built for every command but written only for Adt commands that
                 // have a non-empty profil. A null profil passes this check.
-                if (a_command.command_base_type == GAdtCommand.CommandBaseTypeEnum.Adt && a_command.profil != "")
+                if (a_command.command_base_type == GAdtCommand.CommandBaseTypeEnum.adt && a_command.profil != "")
                 {
                     Telvovio.Install.Server.GGinisWindowsEventLog.WriteAdtDbCommandSuccess(a_command.profil, l_sb.ToString());
                 }
@@ -116,7 +116,7 @@ namespace Telvovio.Support.AdtScriptEngine
                 }
 
 
-                if (a_command.command_base_type == GAdtCommand.CommandBaseTypeEnum.Adt && a_command.profil != "")
+                if (a_command.command_base_type == GAdtCommand.CommandBaseTypeEnum.adt && a_command.profil != "")
                 {
                     Telvovio.Install.Server.GGinisWindowsEventLog.WriteAdtDbCommandError(a_command.profil, l_sb.ToString());
                 }

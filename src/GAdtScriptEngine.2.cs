@@ -10,8 +10,6 @@ using System.Threading;
 
 namespace Telvovio.Support.AdtScriptEngine
 {
-    public delegate void AfterVarValueChangedDelegate(GAdtVariable var);
-    public delegate void AfterDatabaseChangedDelegate(string a_profile, string a_login);
 
     public partial class GAdtScriptEngine : IDisposable
     {

@@ -28,15 +28,10 @@ namespace Telvovio.Support.AdtScriptEngine
 		bool _skip_command = false;
 		TimeSpan total_command_time = new TimeSpan();
 		TimeSpan total_sql_command_time = new TimeSpan();
-		public delegate void BeforCommandExecuteDelegate(object o, BeforCommandExecuteEventArgs e);
 		public BeforCommandExecuteDelegate BeforCommandExecute;
-		public delegate void AfterCommandExecutedDelegate(object o, AfterCommandExecuteEventArgs e);
 		public AfterCommandExecutedDelegate AfterCommandExecuted;
-		public delegate void AfterCommandExecutedWithErrorDelegate(object o, AfterCommandExecutedWithErrorEventArgs e);
 		public AfterCommandExecutedWithErrorDelegate AfterCommandExecutedWithError;
-		public delegate void AfterVarValueChangedDelegate(object o, AfterVarValueChangedEventArgs e);
 		public AfterVarValueChangedDelegate AfterVarValueChanged;
-		public delegate void AfterDatabaseChangedDelegate(object o, AfterDatabaseChangedEventArgs e);
 		public AfterDatabaseChangedDelegate AfterDatabaseChanged;
 
 		public OnDisplayRequredDelegate OnDisplayRequred;

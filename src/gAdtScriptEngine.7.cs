@@ -352,7 +352,7 @@ namespace Telvovio.Support.AdtScriptEngine
     public class GGinlgdvHelper
     {
         //---------------------------------------------------------------------
-        public static void Save(Telvovio.Support.Database.GDatabase database, Telvovio.GdtSupport.Client.GdtExtSupportService.GDbInfoDto dbInfo, Telvovio.GdtSupport.Client.GdtExtSupportService.GGinlgdvDto ginlgdvDto)
+        public static void Save(Telvovio.Support.Database.GDatabase database, Telvovio.GdtSupport.Interface.GDbInfoDto dbInfo, Telvovio.GdtSupport.Client.GdtExtSupportService.GGinlgdvDto ginlgdvDto)
         {
             var holder = new GDbTypeList() { ginlgdvDto.ixs_gdt, ginlgdvDto.dat_start };
 
@@ -424,7 +424,7 @@ namespace Telvovio.Support.AdtScriptEngine
         }
 
         //---------------------------------------------------------------------
-        public static void Load(Telvovio.Support.Database.GDatabase database, Telvovio.GdtSupport.Client.GdtExtSupportService.GDbInfoDto dbInfo, Telvovio.GdtSupport.Client.GdtExtSupportService.GGinlgdvDto ginlgdvDto)
+        public static void Load(Telvovio.Support.Database.GDatabase database, Telvovio.GdtSupport.Interface.GDbInfoDto dbInfo, Telvovio.GdtSupport.Client.GdtExtSupportService.GGinlgdvDto ginlgdvDto)
         {
         
             var holder = new GDbTypeList() { dbInfo.db_guid , ginlgdvDto.ixs_gdt, ginlgdvDto.dat_start };
