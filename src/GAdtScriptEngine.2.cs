@@ -290,9 +290,9 @@ namespace Telvovio.Support.AdtScriptEngine
             whatTo = a_prikaz.command_text.CutFromTo("(", ")", false);
             string whatFrom;
             // Text after the closing parenthesis, with the INCLUDE keyword removed, names what to
-            // include on error; it is upper-cased here, so its case is not kept.
+            // include on error; the keyword is found in any case and the name keeps its case.
             whatFrom = a_prikaz.command_text.CutFrom(")", false);
-            whatFrom = whatFrom.ToUpper().CutFrom("INCLUDE", false);
+            whatFrom = whatFrom.CutFrom(whatFrom.ToUpper(), "INCLUDE", false);
             whatFrom = whatFrom.Trim();
 
             _AdtEvalEng.Delej_OnError(a_prikaz, whatTo, whatFrom);

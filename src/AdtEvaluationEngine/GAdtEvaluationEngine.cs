@@ -262,7 +262,7 @@ namespace Telvovio.Support.AdtEvaluationEngine
             {
                 lock (_zamek_vystupu)
                 {
-                    File.AppendAllText(l_soubor, a_text + Environment.NewLine, GetVar<bool>("Var.log_unicode", true) ? Encoding.UTF8 : Encoding.ASCII);
+                    File.AppendAllText(l_soubor, a_text + Environment.NewLine, GetVar<bool>("Var.log_unicode", true) ? new UTF8Encoding(false) : Encoding.ASCII);
                 }
             }
         }
