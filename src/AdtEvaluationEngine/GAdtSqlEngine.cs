@@ -234,7 +234,7 @@ namespace Telvovio.Support.AdtEvaluationEngine
             {
                 throw new GAdtInvalidSyntaxException(21370164, 21300231, a_command, a_command.command_text);
             }
-            string l_soubor = Expression.To_string(_eng.Evaluate(l_m.Groups[1].Value));
+            string l_soubor = Soubor(a_command, l_m.Groups[1].Value);
             StringBuilder l_sb = new StringBuilder();
             foreach (object[] l_row in Select(a_command, l_m.Groups[2].Value, out string[] l_columns))
             {
@@ -256,7 +256,7 @@ namespace Telvovio.Support.AdtEvaluationEngine
             {
                 throw new GAdtInvalidSyntaxException(21370165, 21300232, a_command, a_command.command_text);
             }
-            string l_soubor = Expression.To_string(_eng.Evaluate(l_m.Groups[1].Value));
+            string l_soubor = Soubor(a_command, l_m.Groups[1].Value);
             string l_insert = SestavSql(a_command, l_m.Groups[2].Value, out IGDbType[] l_nic);
             int l_pocet = 0;
             foreach (string l_radek in File.ReadAllLines(l_soubor, _eng.GetVar<bool>("Var.unl_unicode", true) ? Encoding.UTF8 : Encoding.Latin1))
@@ -275,6 +275,16 @@ namespace Telvovio.Support.AdtEvaluationEngine
             }
             _eng.SetVar("Var.sqlnrows", l_pocet);
             return true;
+        }
+
+        /// <summary>Jméno souboru UNLOAD/LOAD: literál, proměnná, :Var.x nebo :VAL.(výraz).</summary>
+        private string Soubor(GAdtCommand a_command, string a_token)
+        {
+            if (a_command.symbols.TryGetValue(a_token, out object l_symbol) && a_token.StartsWith("Bin."))
+            {
+                return Expression.To_string(a_token.StartsWith("Bin._cv") ? _eng.Evaluate(((string)l_symbol).Substring(4)) : _eng.GetVar((string)l_symbol));
+            }
+            return Expression.To_string(_eng.Evaluate(a_token));
         }
 
         private List<object> RozdelRadek(string a_radek)
