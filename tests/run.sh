@@ -11,4 +11,5 @@ if ! mariadb-admin ping >/dev/null 2>&1; then
     service mariadb start
 fi
 mariadb < tests/setup.sql
+dotnet build example
 dotnet test tests
