@@ -54,7 +54,6 @@ namespace Telvovio.Tests
                 "--##ZUDPARAM Var.mf MONEY_F;;\n--##ZUDPARAM Var.b BOOLEAN;;\n--##ZUDPARAM Var.dt DATETIME;;\n--##ZUDPARAM Var.d DATE;;\n" +
                 "--##LET Var.s = 'x' + Var.n;;\n--##LET Var.i16 = Var.n;;\n--##LET Var.m = 7;;\n--##LET Var.i64 = 3000000000;;\n" +
                 "--##LET Var.mf = 1.25;;\n--##LET Var.b = Var.n > 1;;\n--##LET Var.dt = Var.t;;\n--##LET Var.d = Var.t;;",
-                "bad.adt", "--##ZUDPARAM Var.l VARIANT;;\n--##LET Var.l, Var.k = 1, 2;;\n--##LET Var.l = Var.l;;",
                 "row.adt", "--##ZUDPARAM Var.r eGAdtDataRow;;\n--##LET Var.r = 1;;");
             DateTime l_t = new DateTime(2026, 1, 2, 3, 4, 5);
             var l_out = GAdt.Run(Path.Combine(l_dir, "t.adt"), null, new Dictionary<string, IGDbType> { { "n", new GInt32(2) }, { "t", new GDateTime(l_t) } }, null);
@@ -109,9 +108,10 @@ namespace Telvovio.Tests
                 "--##IF Var.i = 2 THEN\n--##CONTINUE\n--##ELSEIF Var.i = 5 THEN\n--##EXIT\n--##ELSE\n--##LET Var.txt = Var.txt + Var.i;;\n--##ENDIF\n--##END_LOOP\n" +
                 "--##TRY\n--##THROW('boom');;\n--##LET Var.txt = 'no';;\n--##CATCH(Var.e)\n--##LET Var.txt = Var.txt + '|' + Var.e;;\n--##ENDTRY\n" +
                 "--##SEPAR ZNAK1;;\n--##LET Var.txt = Var.txt + '|' + Var.separ_znak;\n--##SEPAR ZNAK2;\n" +
-                "--##ERROR NEPIS;;\n--##NEPIS(1, 2);;\n--##IGNORE(3);;\n" +
+                "--##ERROR NEPIS;;\n--##NEPIS(1, 2);;\n--##IGNORE(3);;\n--##ERROR PIS;;\n" +
+                "--##DEFINE Var.row eGAdtDataRow;;\n--##LET Var.row.c = 'r';;\n--##LET Var.p, Var.q = Var.row.c, '!';;\n--##LET Var.txt = Var.txt + Var.p + Var.q;;\n" +
                 "--## DefineVar('Var.f', 'STRING');;\n--##KONEC\n--##LET Var.txt = 'after';;");
-            Assert.Equal("134|boom|;", l_out["txt"]);
+            Assert.Equal("134|boom|;r!", l_out["txt"]);
         }
 
         [Fact]

@@ -109,7 +109,8 @@ namespace Telvovio.Support.AdtScriptSourceManager
 
         public int GetByteCountForChar(char a_char)
         {
-            return char.IsSurrogate(a_char) ? encoding.GetByteCount("\uFFFD") : encoding.GetByteCount(new[] { a_char });
+            // Each half of a surrogate pair counts two bytes: the pair is four in UTF-8 and in UTF-16.
+            return char.IsSurrogate(a_char) ? 2 : encoding.GetByteCount(new[] { a_char });
         }
 
         public void Seek(long a_stream_position, long a_stream_position_peek)
