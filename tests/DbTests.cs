@@ -123,7 +123,7 @@ namespace Telvovio.Tests
         public void Commit_rollback_and_reconnect_bound_the_transaction()
         {
             GAdtScriptEngine l_engine = Connected(
-                "DROP TABLE IF EXISTS tx_t;;\nCREATE TABLE tx_t (a INT);;\nINSERT INTO tx_t VALUES (1);;\nROLLBACK;;\n" +
+                "DROP TABLE IF EXISTS tx_t;;\nCREATE TABLE tx_t (a INT);;\nINSERT INTO tx_t VALUES (1);;\nbegin work;;\nROLLBACK;;\n" +
                 "INSERT INTO tx_t VALUES (2);;\n--##COMMIT\nINSERT INTO tx_t VALUES (3);;\n--##ROLLBACK\nINSERT INTO tx_t VALUES (4);;\nCOMMIT;;\n" +
                 "INSERT INTO tx_t VALUES (5);;\n--##RECONNECT\nINSERT INTO tx_t VALUES (6);;");
             l_engine.Run();
