@@ -77,11 +77,10 @@ namespace Telvovio.Tests
                 "UPDATE sql_t SET b = 'u' WHERE a > 0;;\n--##LET Var.upd = Var.sqlnrows;;\nDELETE FROM sql_t WHERE a = 3;;\n" +
                 "--##LET Var.b = (SELECT b FROM sql_t WHERE a = :Var.x);;\nSHOW TABLES;;");
             l_engine.Run();
-            GAdtEvaluationEngineVars l_v = new GAdtEvaluationEngineVars(l_engine);
-            Assert.Equal(2, l_v["upd"]);
-            Assert.Equal("u", l_v["b"]);
-            Assert.Equal(0, l_v["sqlcode"]);
-            Assert.Equal("SHOW TABLES", l_v["last_sql_cmd"]);
+            Assert.Equal(2, l_engine.AdtEvalEng.GetVar("Var.upd"));
+            Assert.Equal("u", l_engine.AdtEvalEng.GetVar("Var.b"));
+            Assert.Equal(0, l_engine.AdtEvalEng.GetVar("Var.sqlcode"));
+            Assert.Equal("SHOW TABLES", l_engine.AdtEvalEng.GetVar("Var.last_sql_cmd"));
             l_engine.Dispose();
 
             l_engine = Connected("INSERT INTO sql_t VALUES (:Var.x, 'it''s a ?');;\n--##LET Var.b = (SELECT b FROM sql_t WHERE a = :Var.x);;\nSELECT * FROM nosuch;;");
@@ -92,14 +91,6 @@ namespace Telvovio.Tests
             Assert.Equal(1146, l_engine.AdtEvalEng.GetVar("Var.sqlcode"));
             Assert.Contains("nosuch", (string)l_engine.AdtEvalEng.GetVar("Var.sqlerrtext"));
             l_engine.Dispose();
-        }
-
-        /// <summary>Variables of an engine read by their name without Var.</summary>
-        private class GAdtEvaluationEngineVars
-        {
-            private readonly GAdtScriptEngine _engine;
-            public GAdtEvaluationEngineVars(GAdtScriptEngine a_engine) { _engine = a_engine; }
-            public object this[string a_name] { get { return _engine.AdtEvalEng.GetVar("Var." + a_name); } }
         }
 
         [Fact]
@@ -114,7 +105,7 @@ namespace Telvovio.Tests
             l_engine.AdtEvalEng.SetVar("Var.out_file", l_out);
             l_engine.Run();
             Assert.Equal("1;;x" + Environment.NewLine + "2;;" + Environment.NewLine, File.ReadAllText(l_out));
-            Assert.Equal(new object[] { 1, "x", 2, null, 100 }, new[] { "a", "b", "ra", "n", "sqlcode" }.ToList(n => l_engine.AdtEvalEng.GetVar("Var." + n)));
+            Assert.Equal(new object[] { 1, "x", 2, null, 100 }, Array.ConvertAll(new[] { "a", "b", "ra", "n", "sqlcode" }, n => l_engine.AdtEvalEng.GetVar("Var." + n)));
             Assert.Equal(new List<object> { 1, 2 }, l_engine.AdtEvalEng.GetVar("Var.l"));
             l_engine.Dispose();
         }
@@ -291,14 +282,6 @@ namespace Telvovio.Tests
             l_db.Disconnect(true);
             Assert.False(l_db.ShouldBeConnected);
             Assert.Equal(2, Count("SELECT SUM(a) FROM trn_t"));
-        }
-    }
-
-    internal static class ListExtensions
-    {
-        public static List<object> ToList(this string[] a_names, Func<string, object> a_value)
-        {
-            return new List<string>(a_names).ConvertAll(n => a_value(n));
         }
     }
 }

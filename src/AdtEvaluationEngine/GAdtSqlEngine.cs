@@ -126,6 +126,12 @@ namespace Telvovio.Support.AdtEvaluationEngine
             return l_rows;
         }
 
+        /// <summary>Cíle LET: jména mezi "--##LET" a "=".</summary>
+        private static string[] Cile(GAdtCommand a_command)
+        {
+            return GStrFce.CutFromTo(a_command.command_text, " ", "=", false).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
         private static object Hodnota(object a_value)
         {
             return a_value is DBNull ? null : a_value;
@@ -170,7 +176,7 @@ namespace Telvovio.Support.AdtEvaluationEngine
         /// <summary>LET cíle = (SELECT …): sloupce prvního řádku do cílů; bez řádku null a sqlcode 100.</summary>
         public bool Db_Select(GAdtCommand a_command)
         {
-            string[] l_targets = GStrFce.CutFromTo(a_command.command_text, " ", "=", false).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] l_targets = Cile(a_command);
             string l_text = GStrFce.CutFrom(a_command.command_text, "=", false).Trim();
             l_text = l_text.Substring(1, l_text.Length - 2);
             List<object[]> l_rows = Select(a_command, l_text, out string[] l_columns);
@@ -210,7 +216,7 @@ namespace Telvovio.Support.AdtEvaluationEngine
             List<object> l_list = Select(a_command, l_text, out string[] l_columns).ConvertAll(r => Hodnota(r[0]));
             if (a_command.command_type == "LET")
             {
-                string[] l_targets = GStrFce.CutFromTo(a_command.command_text, " ", "=", false).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] l_targets = Cile(a_command);
                 if (l_targets.Length == 1)
                 {
                     _eng.SetVar(l_targets[0].Trim(), l_list);
@@ -267,11 +273,12 @@ namespace Telvovio.Support.AdtEvaluationEngine
                 }
                 List<object> l_pole = RozdelRadek(l_radek);
                 string l_sql = l_insert + " VALUES (" + string.Join(", ", l_pole.ConvertAll(p => "?")) + ")";
-                GDbTypeList l_params = new GDbTypeList();
-                l_pole.ForEach(p => l_params.Add(p));
+                GDbTypeList l_list = new GDbTypeList();
+                l_pole.ForEach(p => l_list.Add(p));
+                IGDbType[] l_params = l_list.ToArray();
                 a_command.command_text_sql = l_sql;
-                a_command.command_sql_in_arguments = l_params.ToArray();
-                l_pocet += Proved(a_command, () => _eng.Database.SQL.ExecuteNonQuery(l_sql, l_params.ToArray()));
+                a_command.command_sql_in_arguments = l_params;
+                l_pocet += Proved(a_command, () => _eng.Database.SQL.ExecuteNonQuery(l_sql, l_params));
             }
             _eng.SetVar("Var.sqlnrows", l_pocet);
             return true;

@@ -71,7 +71,7 @@ namespace Telvovio.Support.Database
             l_ret.SqlCommand = a_sql;
             l_ret.SqlCommandOrig = a_sql;
             l_ret.SqlParamsIn = a_params;
-            if (!a_database.Connected || a_ex is IOException || a_ex.InnerException is IOException || l_ret.exceptionCategory == GDBCommon.ErrorCategoryEnum.ConnectionLost)
+            if (!a_database.Connected || a_ex is IOException || a_ex.InnerException is IOException)
             {
                 l_ret.exceptionCategory = GDBCommon.ErrorCategoryEnum.ConnectionLost;
             }

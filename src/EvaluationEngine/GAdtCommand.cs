@@ -24,9 +24,7 @@ namespace Telvovio.Support.EvaluationEngine
             script_stack = a_script_stack;
             stream_position = a_stream_position;
             stream_position_peek = a_stream_position_peek;
-            stream_end_position = a_stream_end_position;
             from_char = a_from_char;
-            to_char = a_to_char;
             from_line = a_from_line;
             to_line = a_to_line;
             from_line_char = a_from_line_char;
@@ -50,9 +48,7 @@ namespace Telvovio.Support.EvaluationEngine
         public string script_stack { get; }
         public long stream_position { get; }
         public long stream_position_peek { get; }
-        public long stream_end_position { get; }
         public int from_char { get; }
-        public int to_char { get; }
         public int from_line { get; }
         public int to_line { get; }
         public int from_line_char { get; }

@@ -67,8 +67,7 @@ namespace Telvovio.Support.EvaluationEngine
 
         public bool IsConstant(string a_name)
         {
-            string l_name = a_name.Trim();
-            return l_name.StartsWith("Con.", StringComparison.OrdinalIgnoreCase) || _constants.ContainsKey(l_name);
+            return a_name.Trim().StartsWith("Con.", StringComparison.OrdinalIgnoreCase);
         }
 
         public bool IsSystemVar(string a_name)
@@ -76,13 +75,9 @@ namespace Telvovio.Support.EvaluationEngine
             return _globals.ContainsKey(NormalizeVarName(a_name));
         }
 
-        public bool IsSqlSystemVar(string a_name, bool a_jen_sqlcode)
+        public bool IsSqlSystemVar(string a_name, bool a_flag)
         {
             string l_name = NormalizeVarName(a_name);
-            if (a_jen_sqlcode)
-            {
-                return string.Equals(l_name, _sql_system_vars[0], StringComparison.OrdinalIgnoreCase);
-            }
             return Array.Exists(_sql_system_vars, v => string.Equals(v, l_name, StringComparison.OrdinalIgnoreCase));
         }
 
@@ -156,14 +151,14 @@ namespace Telvovio.Support.EvaluationEngine
         public void SetVar(string a_name, object a_value)
         {
             string l_name = NormalizeVarName(a_name);
-            if (!_globals.ContainsKey(l_name) && !_variables.ContainsKey(l_name) && NajdiRadek(l_name, out GAdtDataRow l_row, out string l_col))
+            if (_globals.ContainsKey(l_name))
+            {
+                SetGVar(l_name, a_value);
+            }
+            else if (!_variables.ContainsKey(l_name) && NajdiRadek(l_name, out GAdtDataRow l_row, out string l_col))
             {
                 l_row[l_col] = a_value;
                 Zmena(l_name, a_value, VSCOPE.LOCAL);
-            }
-            else if (_globals.ContainsKey(l_name))
-            {
-                SetGVar(l_name, a_value);
             }
             else
             {
@@ -276,13 +271,8 @@ namespace Telvovio.Support.EvaluationEngine
 
         protected internal virtual bool TryResolveName(string a_name, out object a_value)
         {
-            a_value = null;
-            if (!IsConstant(a_name) && !TestVar(a_name))
-            {
-                return false;
-            }
-            a_value = IsConstant(a_name) ? (_constants.TryGetValue(a_name.Trim(), out object l_con) ? l_con : null) : GetVar(a_name);
-            return true;
+            a_value = GetVar(a_name);
+            return TestVar(a_name);
         }
 
         /// <summary>

@@ -98,7 +98,6 @@ namespace Telvovio.General
 
     public class GDate : GDbTypeBase
     {
-        public GDate() { }
         public GDate(DateTime a_value) { _value = a_value.Date; }
         protected override object Preved(object a_value) { return Convert.ToDateTime(a_value, CultureInfo.InvariantCulture).Date; }
         public override string ToUnlString() { return _value == null ? "" : ((DateTime)_value).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); }
@@ -125,7 +124,6 @@ namespace Telvovio.General
 
     public class GTable : GDbTypeBase
     {
-        public GTable() { }
         public GTable(DataTable a_value) { _value = a_value; }
         protected override object Preved(object a_value) { return (DataTable)a_value; }
         public override string ToUnlString() { return _value == null ? "" : ((DataTable)_value).TableName; }
