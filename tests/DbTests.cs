@@ -127,17 +127,17 @@ namespace Telvovio.Tests
         {
             string l_dir = EngineTests.TempDir();
             GAdtScriptEngine l_engine = Connected(
-                "DROP TABLE IF EXISTS unl_t;;\nCREATE TABLE unl_t (a INT, b VARCHAR(20), d DATE);;\n" +
-                "INSERT INTO unl_t VALUES (1, 'x;y\\\\z', '2026-01-02'), (2, NULL, NULL);;\n" +
+                "DROP TABLE IF EXISTS unl_t;;\nCREATE TABLE unl_t (a INT, b VARCHAR(20), d DATE, f BOOLEAN, v VARBINARY(4));;\n" +
+                "INSERT INTO unl_t VALUES (1, 'x;y\\\\z', '2026-01-02', TRUE, X'0A3B'), (2, NULL, NULL, NULL, NULL);;\n" +
                 "UNLOAD TO :VAL.(Var.dir + '/u.unl') SELECT * FROM unl_t ORDER BY a;;\n" +
                 "OUTPUT TO :Var.out2 SELECT a FROM unl_t ORDER BY a;;\n" +
                 "DELETE FROM unl_t;;\nLOAD FROM Var.unl INSERT INTO unl_t;;\n--##LET Var.n = Var.sqlnrows;;\n" +
-                "--##LET Var.chk = (SELECT COUNT(*) FROM unl_t WHERE (a = 1 AND b = 'x;y\\\\z' AND d = '2026-01-02') OR (a = 2 AND b IS NULL AND d IS NULL));;");
+                "--##LET Var.chk = (SELECT COUNT(*) FROM unl_t WHERE (a = 1 AND b = 'x;y\\\\z' AND d = '2026-01-02' AND f = 1 AND v = X'0A3B') OR (a = 2 AND b IS NULL AND d IS NULL));;");
             l_engine.AdtEvalEng.SetVar("Var.dir", l_dir);
             l_engine.AdtEvalEng.SetVar("Var.unl", Path.Combine(l_dir, "u.unl"));
             l_engine.AdtEvalEng.SetVar("Var.out2", Path.Combine(l_dir, "u2.unl"));
             l_engine.Run();
-            Assert.Equal("1;;x\\;y\\\\z;;2026-01-02;;\n2;;;;;;\n", File.ReadAllText(Path.Combine(l_dir, "u.unl")));
+            Assert.Equal("1;;x\\;y\\\\z;;2026-01-02;;1;;\\x0A3B;;\n2;;;;;;;;;;\n", File.ReadAllText(Path.Combine(l_dir, "u.unl")));
             Assert.Equal("1;;\n2;;\n", File.ReadAllText(Path.Combine(l_dir, "u2.unl")));
             Assert.Equal(2, l_engine.AdtEvalEng.GetVar("Var.n"));
             Assert.Equal(2L, l_engine.AdtEvalEng.GetVar("Var.chk"));

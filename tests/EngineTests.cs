@@ -6,6 +6,7 @@ using Telvovio.General;
 using Telvovio.Support.AdtEvaluationEngine;
 using Telvovio.Support.AdtScriptEngine;
 using Telvovio.Support.AdtScriptSourceManager;
+using Telvovio.Support.Database;
 using Telvovio.Support.EvaluationEngine;
 using Xunit;
 
@@ -32,8 +33,9 @@ namespace Telvovio.Tests
         [Fact]
         public void GAdt_Run_text_takes_inputs_and_returns_outputs()
         {
-            var l_out = Run("--##ZUDPARAM Var.out INT32;;\n--##LET Var.out = Var.a * 2;;", new Dictionary<string, object> { { "a", 21 } });
+            var l_out = Run("--##ZUDPARAM Var.out INT32;;\n--##LET Var.out = Var.a * 2;;\n--##ZUDPARAM Var.q STRING;;\n--##LET Var.q = 'O''Brien';;", new Dictionary<string, object> { { "a", 21 } });
             Assert.Equal(42, l_out["out"]);
+            Assert.Equal("O'Brien", l_out["q"]);
         }
 
         [Fact]
@@ -54,7 +56,9 @@ namespace Telvovio.Tests
                 "--##ZUDPARAM Var.mf MONEY_F;;\n--##ZUDPARAM Var.b BOOLEAN;;\n--##ZUDPARAM Var.dt DATETIME;;\n--##ZUDPARAM Var.d DATE;;\n" +
                 "--##LET Var.s = 'x' + Var.n;;\n--##LET Var.i16 = Var.n;;\n--##LET Var.m = 7;;\n--##LET Var.i64 = 3000000000;;\n" +
                 "--##LET Var.mf = 1.25;;\n--##LET Var.b = Var.n > 1;;\n--##LET Var.dt = Var.t;;\n--##LET Var.d = Var.t;;",
-                "row.adt", "--##ZUDPARAM Var.r eGAdtDataRow;;\n--##LET Var.r = 1;;");
+                "row.adt", "--##ZUDPARAM Var.r eGAdtDataRow;;\n--##LET Var.r = 1;;",
+                "db.adt", "--##ZUDPARAM Var.u INT32;;\n--##ZUDPARAM Var.t STRING;;\n" +
+                "--##LET Var.u, Var.t = (SELECT CAST(4 AS UNSIGNED), CAST('01:02:03' AS TIME) FROM DUAL);;");
             DateTime l_t = new DateTime(2026, 1, 2, 3, 4, 5);
             var l_out = GAdt.Run(Path.Combine(l_dir, "t.adt"), null, new Dictionary<string, IGDbType> { { "n", new GInt32(2) }, { "t", new GDateTime(l_t) } }, null);
             Assert.Equal("x2", l_out["s"].DbValue);
@@ -65,6 +69,11 @@ namespace Telvovio.Tests
             Assert.Equal(true, l_out["b"].DbValue);
             Assert.Equal(l_t, l_out["dt"].DbValue);
             Assert.Equal(l_t.Date, l_out["d"].DbValue);
+            // the driver's own types of MariaDB columns
+            GDatabase l_db = DbTests.Connect();
+            l_out = GAdt.Run(Path.Combine(l_dir, "db.adt"), l_db, new Dictionary<string, IGDbType>(), null);
+            l_db.Disconnect(true);
+            Assert.Equal(new object[] { 4, "01:02:03" }, new[] { l_out["u"].DbValue, l_out["t"].DbValue });
             // a declared type that has no conversion ends the call
             GInvalidCastException l_ex = Assert.Throws<GInvalidCastException>(() => GAdt.Run(Path.Combine(l_dir, "row.adt"), null, new Dictionary<string, IGDbType>(), null));
             Assert.Equal(21370059, l_ex.Code);
@@ -156,6 +165,11 @@ namespace Telvovio.Tests
                 "--##INCLUDE(halt.adt);;\n--##LET Var.after = 1;;");
             Assert.Equal(new object[] { 10, 6, 101, null }, new[] { l_out["r"], l_out["s"], l_out["m"], l_out["after"] });
             Assert.Throws<GAdtInvalidScriptException>(() => Run("--##INCLUDE(missing.adt);;"));
+            // an included script separates its commands with ;; too
+            GDatabase l_db = DbTests.Connect();
+            GAdt.Run("--## LoadScript('p.adt', 'CREATE OR REPLACE PROCEDURE inc_p() BEGIN SELECT 1; END;;');;\n--##INCLUDE(p.adt);;", null, l_db);
+            Assert.Equal(1, l_db.SQL.SelectCount("SELECT COUNT(*) FROM information_schema.routines WHERE routine_schema = 'adt' AND routine_name = 'inc_p'"));
+            l_db.Disconnect(true);
         }
 
         [Fact]
@@ -219,6 +233,11 @@ namespace Telvovio.Tests
             Assert.Equal(2, l_out["z"]);
             Assert.Equal(true, l_out["u"]);
             Assert.Throws<GAdtInvalidScriptException>(() => Run(l_load + "--## UnLoadScript('cfg.adt');;\n--##INCLUDE(cfg.adt);;"));
+            // a name the editor does not hold is a disk file
+            string l_file = Path.Combine(TempDir("d.adt", "--VER: 7\n"), "d.adt");
+            l_out = Run("--##ZUDPARAM Var.l VARIANT;;\n--##ZUDPARAM Var.v VARIANT;;\n--##LET Var.l = LoadScript('d', Var.p);;\n--##LET Var.v = VarReadFromSql(Var.p, 'ver');;",
+                        new Dictionary<string, object> { { "p", l_file } });
+            Assert.Equal(new object[] { true, "7" }, new[] { l_out["l"], l_out["v"] });
         }
 
         [Fact]

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Telvovio.GdtSupport.Client.GdtExtSupportService;
 using Telvovio.GdtSupport.Interface;
 using Telvovio.General;
 using Telvovio.Support.AdtScriptEngine;
+using Telvovio.Support.AdtScriptSourceManager;
 using Telvovio.Support.Database;
 using Telvovio.Support.EvaluationEngine;
 using Xunit;
@@ -24,7 +26,9 @@ namespace Telvovio.Tests
 
         private static GAdtScriptEngine Logged(AdtDbLogHelper a_log, string a_script)
         {
-            GAdtScriptEngine l_engine = DbTests.Connected(a_script);
+            // the script's path is longer than 254 characters
+            GAdtScriptEngine l_engine = ReaderTests.Engine(a_script, new GAdtScriptSourceManagerMemory(new Dictionary<string, string> { { "/" + new string('d', 300) + "/main.adt", a_script } }));
+            l_engine.DbConnect("adt", "adt", "adt");
             l_engine.AfterCommandExecuted = a_log.AfterCommandExecuted;
             l_engine.AfterCommandExecutedWithError = a_log.AfterCommandExecutedWithErrorQuiet;
             l_engine.OnDisplayRequred = r => new GAdtDisplayResponse(GErrorUserResponseEnum.ignoruj);
@@ -48,7 +52,7 @@ namespace Telvovio.Tests
             l_log.StopLog("hotovo");
             Assert.Equal(1, l_db.SQL.SelectCount("SELECT COUNT(*) FROM vas.ginsgdt WHERE ixs_gdt = 'GDEVLOG00001' AND orj = 'ORJX' AND popis = '..'"));
             Assert.Equal(1, l_db.SQL.SelectCount("SELECT COUNT(*) FROM vas.ginlgdt WHERE ixs_gdt = 'GDEVLOG00001' AND run_id = 77 AND vysledek_txt = 'hotovo' AND dat_stop IS NOT NULL"));
-            Assert.Equal(3, l_db.SQL.SelectCount("SELECT COUNT(*) FROM vas.gintgdl WHERE ixs_gdt = 'GDEVLOG00001'"));
+            Assert.Equal(3, l_db.SQL.SelectCount("SELECT COUNT(*) FROM vas.gintgdl WHERE ixs_gdt = 'GDEVLOG00001' AND LENGTH(soubor) > 300"));
             Assert.Equal(1, l_db.SQL.SelectCount("SELECT COUNT(*) FROM vas.gintgdl WHERE ixs_gdt = 'GDEVLOG00001' AND gor_err = 21370152 AND txt_err = 'x' AND radek = 2"));
 
             // a second run reuses the task and, disposed without StopLog, ends unexpectedly

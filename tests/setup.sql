@@ -7,4 +7,5 @@ GRANT ALL PRIVILEGES ON adt.* TO 'adt'@'127.0.0.1';
 GRANT ALL PRIVILEGES ON vas.* TO 'adt'@'localhost';
 GRANT ALL PRIVILEGES ON vas.* TO 'adt'@'127.0.0.1';
 FLUSH PRIVILEGES;
+DROP DATABASE IF EXISTS vas;
 SOURCE src/Database/vas.sql;

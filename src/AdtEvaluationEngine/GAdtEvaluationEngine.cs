@@ -68,7 +68,7 @@ namespace Telvovio.Support.AdtEvaluationEngine
 
         public bool double_separ_znak
         {
-            get { return GetVar<string>("Var.separ_znak", ";") == ";;"; }
+            get { return GetVar<string>("Var.separ_znak", ";;") == ";;"; }
             set { SetLVar("Var.separ_znak", value ? ";;" : ";"); }
         }
 

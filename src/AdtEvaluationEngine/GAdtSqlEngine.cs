@@ -142,13 +142,24 @@ namespace Telvovio.Support.AdtEvaluationEngine
             get { return _eng.GetVar<string>("Var.out_separ_znak", ";;"); }
         }
 
-        /// <summary>Text pole pro výpis a unload: prázdný pro null, \ před \, koncem řádku a znakem oddělovače.</summary>
+        /// <summary>
+        /// Text pole pro výpis a unload: prázdný pro null, \ před \, koncem řádku a znakem oddělovače;
+        /// v unloadu logická hodnota jako 1/0 a binární jako \x a hex, které load vrátí na bajty.
+        /// </summary>
         private string Pole(object a_value, bool a_escape)
         {
             string l_text = Expression.To_string(Hodnota(a_value)) ?? "";
             if (!a_escape)
             {
                 return l_text;
+            }
+            if (a_value is bool l_bool)
+            {
+                return l_bool ? "1" : "0";
+            }
+            if (a_value is byte[] l_bytes)
+            {
+                return "\\x" + Convert.ToHexString(l_bytes);
             }
             return l_text.Replace("\\", "\\\\").Replace("\r", "\\r").Replace("\n", "\\n").Replace(Separator.Substring(0, 1), "\\" + Separator.Substring(0, 1));
         }
@@ -299,17 +310,24 @@ namespace Telvovio.Support.AdtEvaluationEngine
             string l_separator = Separator;
             List<object> l_pole = new List<object>();
             StringBuilder l_sb = new StringBuilder();
+            bool l_hex = false;
             for (int i = 0; i < a_radek.Length; i++)
             {
                 if (a_radek[i] == '\\' && i + 1 < a_radek.Length)
                 {
                     char l_znak = a_radek[++i];
+                    if (l_znak == 'x' && l_sb.Length == 0)
+                    {
+                        l_hex = true;
+                        continue;
+                    }
                     l_sb.Append(l_znak == 'n' ? '\n' : l_znak == 'r' ? '\r' : l_znak);
                 }
                 else if (string.CompareOrdinal(a_radek, i, l_separator, 0, l_separator.Length) == 0)
                 {
-                    l_pole.Add(l_sb.Length == 0 ? null : l_sb.ToString());
+                    l_pole.Add(l_hex ? Convert.FromHexString(l_sb.ToString()) : l_sb.Length == 0 ? null : l_sb.ToString());
                     l_sb.Clear();
+                    l_hex = false;
                     i += l_separator.Length - 1;
                 }
                 else

@@ -180,9 +180,10 @@ namespace Telvovio.Support.AdtScriptSourceManager
             return false;
         }
 
+        /// <summary>Jméno, které editor nemá, se čte jako soubor na disku.</summary>
         protected override byte[] ZdrojData(string a_script_name)
         {
-            throw new FileNotFoundException(a_script_name);
+            return File.ReadAllBytes(a_script_name);
         }
     }
 }

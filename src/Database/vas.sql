@@ -30,7 +30,7 @@ CREATE TABLE IF NOT EXISTS vas.ginlgdt (
 CREATE TABLE IF NOT EXISTS vas.gintgdl (
     ixs_gdt   VARCHAR(12) NOT NULL,
     dat_start DATETIME NOT NULL,
-    soubor    VARCHAR(254),
+    soubor    VARCHAR(1024),
     radek     INT,
     dat_od    DATETIME(3),
     dat_do    DATETIME(3),

@@ -222,7 +222,9 @@ namespace Telvovio.Support.EvaluationEngine
             {
                 if (l_symbol.Key.StartsWith("Con.", StringComparison.OrdinalIgnoreCase))
                 {
-                    _constants[l_symbol.Key] = l_symbol.Value;
+                    // Symbol drží literál, jak je v textu: zdvojená uvozovka je jedna.
+                    string l_text = (string)l_symbol.Value;
+                    _constants[l_symbol.Key] = l_symbol.Key.StartsWith("Con._csu") ? l_text.Replace("\"\"", "\"") : l_text.Replace("''", "'");
                 }
             }
         }

@@ -143,7 +143,13 @@ namespace Telvovio.General
                 case DBNull _: a_result = new GString(); break;
                 case IGDbType l_db: a_result = l_db; break;
                 case string l_s: a_result = new GString(l_s); break;
+                case sbyte l_sb: a_result = new GInt16(l_sb); break;
+                case byte l_by: a_result = new GInt16(l_by); break;
                 case short l_i16: a_result = new GInt16(l_i16); break;
+                case ushort l_u16: a_result = new GInt32(l_u16); break;
+                case uint l_u32: a_result = new GInt64(l_u32); break;
+                case ulong l_u64: a_result = new GDecimal(l_u64); break;
+                case TimeSpan l_ts: a_result = new GString(l_ts.ToString()); break;
                 case int l_i32: a_result = new GInt32(l_i32); break;
                 case long l_i64: a_result = new GInt64(l_i64); break;
                 case decimal l_dec: a_result = new GDecimal(l_dec); break;
