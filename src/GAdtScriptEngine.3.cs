@@ -277,9 +277,13 @@ namespace Telvovio.Support.AdtScriptEngine
             // only to the full line text and never to the keyword.
             v_adt_command = v_prikaz_sb.ToString();
 
-            // When the loop ended on a line break or end of stream, v_znak may be that final
-            // character, so it can land in the text. The Trim below removes any such whitespace.
-            v_prikaz_sb.Append(v_znak);
+            // When the loop ended on a line break, v_znak is that character, so it can land in the
+            // text. The Trim below removes any such whitespace. A visible character that ended the
+            // stream is already in the text.
+            if (char.IsWhiteSpace(v_znak) || v_znak == ';')
+            {
+                v_prikaz_sb.Append(v_znak);
+            }
 
             #region nacteni zbytku textu radku
             if (!_AdtScriptReader.EndOfStream && !v_je_novy_radek)

@@ -428,9 +428,10 @@ namespace Telvovio.Support.AdtScriptEngine
 					else if (this.IsFirstCharForSqlCommand(first_in_string_char))
 					{
 
-						// The first character has already been read, so char positions are taken
-						// one back.
-						command_start_position_as_byte = this._AdtScriptReader.stream_position;
+						// The first character has already been read, so positions are taken one
+						// back: the byte position from before that read.
+						command_start_position_as_byte = read_position_as_byte;
+						command_start_position_as_byte_peek = this._AdtScriptReader.stream_position_peek - this._AdtScriptReader.GetByteCountForChar(first_in_string_char);
 						command_start_position_as_char = this._AdtScriptReader.akt_char_num - 1;
 						command_start_line_num = this._AdtScriptReader.akt_line_num;
 						command_start_line_position_as_char = this._AdtScriptReader.akt_line_char_num - 1;
@@ -832,6 +833,8 @@ namespace Telvovio.Support.AdtScriptEngine
 								quotation_mark_code = ' ';
 								combination = "";
 
+								// A literal that ends the script also ends the command.
+								command_text_ready = this._AdtScriptReader.EndOfStream;
 								continue;
 
 							}
@@ -1032,6 +1035,7 @@ namespace Telvovio.Support.AdtScriptEngine
 
 							if (char_0 == null)
 							{
+								command_text_ready = true;
 								m_argument_count++;
 								word_standard_constant = "Bin._ca" + m_argument_count.ToString().PadLeft(this.m_symbol_size - 3, '0');
 								cmd_parameters.Add(word_standard_constant, combination);
@@ -1214,7 +1218,8 @@ namespace Telvovio.Support.AdtScriptEngine
 								// single-separator mode, at ";;" in double-separator mode, at a
 								// line break for ENDIF, or at end of stream. In double-separator
 								// mode a single ';' falls through and stays in the text. The
-								// terminating ';' is never appended.
+								// terminating ';' is never appended; any other last character of
+								// the stream is.
 								if (first_in_string_char == ';' && !double_separ_znak || first_in_string_char == ';' && double_separ_znak && char_0 != null && char_0 == ';' || (first_in_string_char == '\n' || first_in_string_char == '\r') && atd_command == "ENDIF" || this._AdtScriptReader.EndOfStream)
 								{
 									command_text_ready = true;
@@ -1233,6 +1238,10 @@ namespace Telvovio.Support.AdtScriptEngine
 									{
 										char_1 = first_in_string_char;
 										this._AdtScriptReader.Read();
+									}
+									else if (this._AdtScriptReader.EndOfStream && first_in_string_char != ';' && !char.IsWhiteSpace(first_in_string_char))
+									{
+										word_str.Append(first_in_string_char);
 									}
 
 									break;
@@ -1339,8 +1348,13 @@ namespace Telvovio.Support.AdtScriptEngine
 
 									word_str.Append(word_standard_constant);
 									// The line break that ended the comment is kept after the
-									// name, so the following text still starts on a new line.
-									word_str.Append(first_in_string_char);
+									// name, so the following text still starts on a new line. A
+									// comment that ends the script ends the command.
+									if (first_in_string_char == '\n' || first_in_string_char == '\r')
+									{
+										word_str.Append(first_in_string_char);
+									}
+									command_text_ready = this._AdtScriptReader.EndOfStream;
 
 									is_in_val_func_open = false;
 									is_in_bind_argument = false;
@@ -1408,8 +1422,14 @@ namespace Telvovio.Support.AdtScriptEngine
 											// suffix of the whole text, checked after each written
 											// character. IF and ELSEIF end at THEN, WHILE at LOOP,
 											// and CATCH at ')'. Literals are already replaced by
-											// names, so a THEN inside quotes does not count.
-											if (atd_command == "CATCH" && word_str.EndsWith(")", StringComparison.InvariantCultureIgnoreCase) || atd_command == "IF" && word_str.EndsWith("THEN", StringComparison.InvariantCultureIgnoreCase) || atd_command == "ELSEIF" && word_str.EndsWith("THEN", StringComparison.InvariantCultureIgnoreCase) || atd_command == "WHILE" && word_str.EndsWith("LOOP", StringComparison.InvariantCultureIgnoreCase) || atd_command == "ELSE")
+											// names, so a THEN inside quotes does not count. THEN
+											// and LOOP count only as whole words, not inside a
+											// name such as Var.ATHENS or Var.LOOPS. A digit before
+											// them still ends the text, because a literal's name
+											// ends in digits ('a'THEN).
+											char pred_slovem = word_str.Length > 4 ? word_str[word_str.Length - 5] : ' ';
+											bool cele_slovo = !char.IsLetter(pred_slovem) && pred_slovem != '_' && pred_slovem != '.' && (char_0 == null || !IsFirstCharForArgumentName(char_0.Value));
+											if (atd_command == "CATCH" && word_str.EndsWith(")", StringComparison.InvariantCultureIgnoreCase) || atd_command == "IF" && cele_slovo && word_str.EndsWith("THEN", StringComparison.InvariantCultureIgnoreCase) || atd_command == "ELSEIF" && cele_slovo && word_str.EndsWith("THEN", StringComparison.InvariantCultureIgnoreCase) || atd_command == "WHILE" && cele_slovo && word_str.EndsWith("LOOP", StringComparison.InvariantCultureIgnoreCase) || atd_command == "ELSE")
 											{
 
 												command_text_ready = true;

@@ -304,7 +304,7 @@ namespace Telvovio.Support.AdtScriptEngine
                                         // command can observe the cancellation of the whole
                                         // script.
                                         v_adt_command.cancel_token = this.Cancelation_token;
-                                        v_fronta_prikazu_p.Add(v_adt_command, this.Cancelation_token);
+                                        v_fronta_prikazu_p.Add(v_adt_command, v_cancel_source.Token);
                                     }
                                 }
                             }
@@ -322,6 +322,11 @@ namespace Telvovio.Support.AdtScriptEngine
                     {
                         // If Add is cancelled while the queue is full, adding is still completed
                         // so the workers can finish.
+                        v_fronta_prikazu_p.CompleteAdding();
+                    }
+                    finally
+                    {
+                        // A failed read also completes adding; the exception then reaches WaitAll.
                         v_fronta_prikazu_p.CompleteAdding();
                     }
 
@@ -374,7 +379,7 @@ namespace Telvovio.Support.AdtScriptEngine
                             // nekonečná konzumace, skončí na "stop ve frontě"
                             foreach (GAdtCommand v_cmd in v_fronta_prikazu.GetConsumingEnumerable(this.Cancelation_token))
                             {
-                                if (this.Cancelation_token.IsCancellationRequested)
+                                if (v_cancel_source.IsCancellationRequested)
                                 {
                                     return;
                                 }
@@ -392,8 +397,9 @@ namespace Telvovio.Support.AdtScriptEngine
 
                                 if (v_co_is_ok == false)
                                 {
-                                    // A command reporting false makes this worker stop taking
-                                    // commands.
+                                    // A command reporting false ends the block: the producer
+                                    // and the other workers stop, and the run returns false.
+                                    v_is_ok = false;
                                     v_cancel_source.Cancel();
                                     return;
                                 }
@@ -448,6 +454,7 @@ namespace Telvovio.Support.AdtScriptEngine
                 // The queue is disposed only after all tasks have ended or failed.
                 v_fronta_prikazu.Dispose();
                 v_fronta_prikazu = null;
+                v_cancel_source.Dispose();
             }
 
             // úkol je hotov

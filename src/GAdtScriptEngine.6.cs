@@ -140,8 +140,10 @@ namespace Telvovio.Support.AdtScriptEngine
                             // až pak protože chci nejdříve detekovat rollback-error
                             var t = new GDBException(21370085, 21300081, this.Database.Setup.ActiveDatabase, ex); ;                                                        
                             // A lost connection asks for a retry and skips all further error
-                            // handling. The reconnect then runs at the top of the next loop pass.
-                            if ((int?)t.exceptionCategory == (int)GDBCommon.ErrorCategoryEnum.ConnectionLost)
+                            // handling while reconnects are left. The reconnect then runs at the
+                            // top of the next loop pass; after the last one the error is handled
+                            // like any other.
+                            if ((int?)t.exceptionCategory == (int)GDBCommon.ErrorCategoryEnum.ConnectionLost && re_count > 0)
                             {
                                 krok_2 = true;
                                 opakuj = true;
@@ -503,6 +505,7 @@ namespace Telvovio.Support.AdtScriptEngine
                     // reconnect happens even when the error was rethrown.
                     if (dbrolbacknonok)
                     {
+                        dbrolbacknonok = false;
                         _AdtEvalEng.LogSqlError(new GAdtSqlNoConnectException(21300218, a_prikaz), "Bylo detekováno nenadálé ukončení DB transakce");
                         _AdtEvalEng.Database.EmergencyRestoreConnect();
                         if (_AdtEvalEng.Database.Connected)

@@ -537,11 +537,11 @@ namespace Telvovio.Support.AdtScriptEngine
             }
             else
             {
-                // A condition that gives a non-boolean value is rejected rather than treated as
-                // truthy. If the evaluator returns null here, o.GetType() throws instead.
+                // A condition that gives a non-boolean value, null included, is rejected rather
+                // than treated as truthy.
                 throw new GAdtInvalidTypeException(-131999
                     , 21300084
-                    , a_prikaz, o.GetType().ToString());
+                    , a_prikaz, o?.GetType().ToString());
 
             }
             return ret;
@@ -596,9 +596,8 @@ namespace Telvovio.Support.AdtScriptEngine
             // less than from_char, so the next read lands on the header's first character.
             _AdtScriptReader.Set_akt_char_num(loop_command.from_char - 1);
             _AdtScriptReader.Set_akt_line_char_num(loop_command.from_line_char);
-            // This differs from ENDWHILE, which restores from_line unchanged. CONTINUE sets
-            // from_line - 1, so the two paths leave the reader's line counter one apart.
-            _AdtScriptReader.Set_akt_line_num(loop_command.from_line - 1);
+            // As in ENDWHILE, the line counter goes back to the header's line.
+            _AdtScriptReader.Set_akt_line_num(loop_command.from_line);
             // Pretending the last char was a command terminator lets the reader treat the next
             // text as the start of a new command.
             _AdtScriptReader.Set_last_char(';');

@@ -440,8 +440,8 @@ namespace Telvovio.Support.AdtScriptEngine
             if (!string.IsNullOrWhiteSpace(ginlgdvDto.resp_id) && 1 == database.SQL.SelectCount("SELECT Count(*) FROM vas.ginlgdv WHERE resp_id = ? ", new GString(ginlgdvDto.resp_id) )
                 )
             {
-                var holder2 = new GDbTypeList() {  new GInt32(ginlgdvDto.run_id)};
-                database.SQL.SelectImmediate("SELECT resp_stat, popis_rtf, ixs_gdt, verze, dat_start FROM vas.ginlgdv WHERE run_id = ? ", holder2.ToArray(), resp_stat_temp, popis_rtf, ixs_gdt_txt, verze, date_start);
+                var holder2 = new GDbTypeList() {  new GString(ginlgdvDto.resp_id)};
+                database.SQL.SelectImmediate("SELECT resp_stat, popis_rtf, ixs_gdt, verze, dat_start FROM vas.ginlgdv WHERE resp_id = ? ", holder2.ToArray(), resp_stat_temp, popis_rtf, ixs_gdt_txt, verze, date_start);
                 ginlgdvDto.resp_stat = (int)resp_stat_temp;
                 ginlgdvDto.popis_rtf = (byte[])popis_rtf;
                 ginlgdvDto.ixs_gdt = ixs_gdt_txt;

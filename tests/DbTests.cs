@@ -187,6 +187,9 @@ namespace Telvovio.Tests
             Assert.True(l_engine.Database.Connected);
             l_engine.Dispose();
             Assert.Equal(1, Count("SELECT COUNT(*) FROM lost_t"));
+
+            // A connection lost on every attempt is reported once the reconnects are used up.
+            Assert.Equal(1927, Assert.Throws<GAdtSqlCommandException>(() => Connected("KILL CONNECTION_ID();;").Run()).SqlErrNumber);
         }
 
         [Fact]
@@ -208,6 +211,14 @@ namespace Telvovio.Tests
             l_engine = Connected("--##MULTITASK START 2;;\nINSERT INTO nosuch VALUES (1);;\n--##MULTITASK STOP;;");
             Assert.Equal(1146, Assert.Throws<GAdtSqlCommandException>(() => l_engine.Run()).SqlErrNumber);
             l_engine.Dispose();
+
+            // A command that ends the script ends the block and the run, also with one worker
+            // and more commands than the queue holds; a command that cannot be read fails the run.
+            l_engine = ReaderTests.Engine("--##MULTITASK START 1;;\n--##KONEC;;\n" + string.Concat(System.Linq.Enumerable.Repeat("--##LET Var.x = 1;;\n", 150)) + "--##MULTITASK STOP;;\n--##LET Var.after = 1;;");
+            Assert.False(l_engine.Run());
+            Assert.False(l_engine.AdtEvalEng.TestVar("Var.after"));
+            l_engine = ReaderTests.Engine("--##MULTITASK START 2;;\n--##LET Var.x = 1;;\n--##FOO 1;;\n--##MULTITASK STOP;;");
+            Assert.Throws<GAdtInvalidSyntaxException>(() => l_engine.Run());
         }
 
         [Fact]

@@ -176,7 +176,7 @@ namespace Telvovio.Tests
             Assert.Equal(1, l_db.SQL.SelectCount("SELECT COUNT(*) FROM vas.ginlgdv WHERE db_guid = 'guid2'"));
             Assert.Equal(1, l_db.SQL.SelectCount("SELECT COUNT(*) FROM vas.ginlgdv WHERE resp_id = 'R1' AND resp_stat = 3 AND popis = 'q'"));
 
-            GGinlgdvDto l_by_resp = new GGinlgdvDto { resp_id = "R1", run_id = 55 };
+            GGinlgdvDto l_by_resp = new GGinlgdvDto { resp_id = "R1" };
             GGinlgdvHelper.Load(l_db, l_info, l_by_resp);
             Assert.Equal(new object[] { 3, "GDEVLGDV0001", 4, l_start }, new object[] { l_by_resp.resp_stat, l_by_resp.ixs_gdt, l_by_resp.verze, l_by_resp.dat_start });
             GGinlgdvDto l_by_start = new GGinlgdvDto { ixs_gdt = "GDEVLGDV0001", dat_start = l_start };

@@ -64,6 +64,27 @@ namespace Telvovio.Tests
         }
 
         [Fact]
+        public void The_last_command_ends_at_end_of_stream_without_a_separator()
+        {
+            Assert.Equal("--##LET Var.a = Con._csa00001", Engine("--##LET Var.a = 'x'").ReadNextCommand().command_text);
+            Assert.Equal("SELECT 1 Com._cp000001", Engine("SELECT 1 -- note").ReadNextCommand().command_text);
+            Assert.Equal("SELECT 12", Engine("SELECT 12").ReadNextCommand().command_text);
+            Assert.Equal("SELECT Bin._ca000001", Engine("SELECT :Var.x").ReadNextCommand().command_text);
+        }
+
+        [Fact]
+        public void Then_and_loop_end_a_condition_only_as_whole_words()
+        {
+            string l_script = "--##IF Var.ATHENS = 1 THEN\n--##ENDIF\n--##DO_WHILE Var.LOOPS < 1 LOOP\n--##END_LOOP\nSELECT 1;;";
+            List<GAdtCommand> l_cmds = ReadAll(Engine(l_script));
+            Assert.Equal(new[] { "IF", "ENDIF", "WHILE", "ENDLOOP", "SELECT" }, l_cmds.ConvertAll(c => c.command_type));
+            Assert.Equal("--##IF Var.ATHENS = 1 THEN", l_cmds[0].command_text);
+            Assert.Equal("--##DO_WHILE Var.LOOPS < 1 LOOP", l_cmds[2].command_text);
+            Assert.Equal(l_script.IndexOf("SELECT"), l_cmds[4].stream_position);
+            Assert.Equal(l_script.IndexOf("SELECT"), l_cmds[4].stream_position_peek);
+        }
+
+        [Fact]
         public void VyhodKomentarRadek_removes_comments_but_keeps_strings_and_directives()
         {
             Assert.Equal("x = 1 ", GAdtScriptEngine.VyhodKomentarRadek("x = 1 -- note"));
