@@ -30,26 +30,26 @@ namespace Telvovio.Support.AdtScriptEngine
 			char? char_1 = null;
 
 			//automatik variable
-			bool command_bont_line = false;
+			bool process_char_again = false;
 			char quotation_mark_code = ' ';
 			bool quotation_mark_is_opened = false;
 			bool national_string_constant = false;
 			bool escape_is_opened = false;
 			bool quotation_mark_closed_now = false;
 			bool was_space_character = true;
-			bool first_cysq_zavorka_is_minused = false;
+			bool previous_char_is_minus = false;
 			bool is_in_bind_argument = false;
 			bool is_in_val_func_open = false;
 			bool is_in_func_cv_ca_cu = false;
 			bool command_text_ready = false;
-			bool command_bont_rouzeira = false;
-			string atd_command = "";
-			bool bont_word_is_constant = false;
+			bool command_is_sql = false;
+			string command_type = "";
+			bool is_let_target = false;
 			int command_start_position_as_char = 0;
 			int command_start_line_num = 0;
 			int command_start_line_position_as_char = 0;
-			int command_end_position_as_char = 0;
 			int command_end_line_num = 0;
+			int command_end_position_as_char = 0;
 			int command_end_line_position_as_char = 0;
 			long read_position_as_byte = 0;
 			long command_start_position_as_byte = 0;
@@ -82,29 +82,29 @@ namespace Telvovio.Support.AdtScriptEngine
 					{
 
 						// A single '-' followed by a blank is not a comment and is rejected.
-						if (first_cysq_zavorka_is_minused)
+						if (previous_char_is_minus)
 						{
-							command_end_line_num = this._AdtScriptReader.akt_char_num;
-							command_end_position_as_char = this._AdtScriptReader.akt_line_num;
+							command_end_position_as_char = this._AdtScriptReader.akt_char_num;
+							command_end_line_num = this._AdtScriptReader.akt_line_num;
 							command_end_line_position_as_char = this._AdtScriptReader.akt_line_char_num;
 
 							// The command object here only carries the text and positions into the
 							// exception.
-							command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, atd_command, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_line_num, command_start_line_num, command_end_position_as_char, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
+							command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, command_type, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_position_as_char, command_start_line_num, command_end_line_num, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
 							throw new GAdtInvalidSyntaxException(21370055, 21300108, command, "-");
 						}
 
-						first_cysq_zavorka_is_minused = false;
+						previous_char_is_minus = false;
 					}
-					else if (first_in_string_char == '-' & first_cysq_zavorka_is_minused && char_0 != null && char_0 == '#')
+					else if (first_in_string_char == '-' & previous_char_is_minus && char_0 != null && char_0 == '#')
 					{
 						if (word_str.Length != 0)
 						{
-							command_end_line_num = this._AdtScriptReader.akt_char_num;
-							command_end_position_as_char = this._AdtScriptReader.akt_line_num;
+							command_end_position_as_char = this._AdtScriptReader.akt_char_num;
+							command_end_line_num = this._AdtScriptReader.akt_line_num;
 							command_end_line_position_as_char = this._AdtScriptReader.akt_line_char_num;
 
-							command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, atd_command, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_line_num, command_start_line_num, command_end_position_as_char, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
+							command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, command_type, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_position_as_char, command_start_line_num, command_end_line_num, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
 							throw new GAdtInvalidSyntaxException(21370053, 21300107, command);
 						}
 
@@ -140,7 +140,7 @@ namespace Telvovio.Support.AdtScriptEngine
 
 								word_str.Append(' ');
 								was_space_character = true;
-								command_bont_line = true;
+								process_char_again = true;
 
 							}
 							else if (first_in_string_char == '\n' || first_in_string_char == '\r' || first_in_string_char == ' ' || first_in_string_char == '\t')
@@ -181,148 +181,148 @@ namespace Telvovio.Support.AdtScriptEngine
 						switch (word_str_command)
 						{
 							case "--##IF ":
-								atd_command = "IF";
+								command_type = "IF";
 								break;
 							case "--##ENDIF ":
 								// Directives that set command_text_ready take no arguments. The
 								// rest continue into the second phase to read their arguments.
 								command_text_ready = true;
-								atd_command = "ENDIF";
+								command_type = "ENDIF";
 								if (first_in_string_char == '\n' || first_in_string_char == '\r')
 								{
-									command_bont_line = true;
+									process_char_again = true;
 								}
 								break;
 							case "--##ELSEIF ":
-								atd_command = "ELSEIF";
+								command_type = "ELSEIF";
 								break;
 							case "--##ELSE ":
 								command_text_ready = true;
-								atd_command = "ELSE";
+								command_type = "ELSE";
 								this._AdtScriptReader.command_text_orig.Remove(this._AdtScriptReader.command_text_orig.Length - 1, 1);
-								command_bont_line = true;
+								process_char_again = true;
 								break;
 							case "--##DO_WHILE ":
-								atd_command = "WHILE";
+								command_type = "WHILE";
 								break;
 							case "--##END_LOOP ":
 								command_text_ready = true;
-								atd_command = "ENDLOOP";
-								command_bont_line = true;
+								command_type = "ENDLOOP";
+								process_char_again = true;
 								break;
 							case "--##CONTINUE ":
 								command_text_ready = true;
-								atd_command = "CONTINUE";
-								command_bont_line = true;
+								command_type = "CONTINUE";
+								process_char_again = true;
 								break;
 							case "--##EXIT ":
 								command_text_ready = true;
-								atd_command = "EXIT";
-								command_bont_line = true;
+								command_type = "EXIT";
+								process_char_again = true;
 								break;
 							case "--##HALT ":
 								command_text_ready = true;
-								atd_command = "HALT";
-								command_bont_line = true;
+								command_type = "HALT";
+								process_char_again = true;
 								break;
 							case "--##COMMIT ":
 								command_text_ready = true;
-								atd_command = "COMMIT";
-								command_bont_line = true;
+								command_type = "COMMIT";
+								process_char_again = true;
 								break;
 							case "--##FINALLY ":
 								command_text_ready = true;
-								atd_command = "FINALLY";
+								command_type = "FINALLY";
 								this._AdtScriptReader.command_text_orig.Remove(this._AdtScriptReader.command_text_orig.Length - 1, 1);
-								command_bont_line = true;
+								process_char_again = true;
 								break;
 							case "--##ROLLBACK ":
 								command_text_ready = true;
-								atd_command = "ROLLBACK";
-								command_bont_line = true;
+								command_type = "ROLLBACK";
+								process_char_again = true;
 								break;
 							case "--##STOP ":
 								command_text_ready = true;
-								atd_command = "STOP";
-								command_bont_line = true;
+								command_type = "STOP";
+								process_char_again = true;
 								break;
 							case "--##MACRO ":
-								atd_command = "MACRO";
+								command_type = "MACRO";
 								break;
 							case "--##ERROR ":
-								atd_command = "ERROR";
+								command_type = "ERROR";
 								break;
 							case "--##LET ":
 							case "--##SET ":
 								// LET and SET share this case: the @(name) before '=' is the
 								// target variable, not a value to substitute.
-								bont_word_is_constant = true;
-								atd_command = "LET";
+								is_let_target = true;
+								command_type = "LET";
 								break;
 							case "--##COMMENT_BEGIN ":
 								command_text_ready = true;
-								atd_command = "COMMENT";
-								command_bont_line = true;
+								command_type = "COMMENT";
+								process_char_again = true;
 								break;
 							case "--##COMMENT_END ":
 								command_text_ready = true;
-								atd_command = "COMMENT";
-								command_bont_line = true;
+								command_type = "COMMENT";
+								process_char_again = true;
 								break;
 							case "--##CATCH ":
 								command_text_ready = true;
-								atd_command = "CATCH";
+								command_type = "CATCH";
 								break;
 							case "--##TRY ":
 								command_text_ready = true;
-								atd_command = "TRY";
+								command_type = "TRY";
 								this._AdtScriptReader.command_text_orig.Remove(this._AdtScriptReader.command_text_orig.Length - 1, 1);
-								command_bont_line = true;
+								process_char_again = true;
 								break;
 							case "--##ENDTRY ":
 								command_text_ready = true;
-								atd_command = "ENDTRY";
+								command_type = "ENDTRY";
 								this._AdtScriptReader.command_text_orig.Remove(this._AdtScriptReader.command_text_orig.Length - 1, 1);
-								command_bont_line = true;
+								process_char_again = true;
 								break;
 							case "--##THROW ":
-								atd_command = "THROW";
+								command_type = "THROW";
 								break;
 							case "--##RECONNECT ":
 								command_text_ready = true;
-								atd_command = "RECONNECT";
-								command_bont_line = true;
+								command_type = "RECONNECT";
+								process_char_again = true;
 								break;
 							case "--##MULTITASK ":
-								atd_command = "MULTITASK";
+								command_type = "MULTITASK";
 								break;
 							case "--##KONEC ":
 								command_text_ready = true;
-								atd_command = "KONEC";
-								command_bont_line = true;
+								command_type = "KONEC";
+								process_char_again = true;
 								break;
 							case "--##ZUDPARAM ":
-								atd_command = "ZUDPARAM";
+								command_type = "ZUDPARAM";
 								break;
 							case "--##MESSAGEBOX ":
-								atd_command = "MESSAGEBOX";
+								command_type = "MESSAGEBOX";
 								break;
 							case "--##REPEAT ":
-								atd_command = "REPEAT";
+								command_type = "REPEAT";
 								// REPEAT is rejected here. The catch below adds the position to
 								// the error.
 								throw new GAdtInvalidSyntaxException(21370060, 21300109, null, word_str.ToString());
 							case "--##DEFINE ":
-								atd_command = "DEFINE";
+								command_type = "DEFINE";
 								break;
 							case "--##RETURN ":
-								atd_command = "RETURN";
+								command_type = "RETURN";
 								break;
 							case "--##SEPAR ":
-								atd_command = "SEPAR";
+								command_type = "SEPAR";
 								break;
 							case "--## ":
-								atd_command = "FUNCTION";
+								command_type = "FUNCTION";
 								break;
 							default:
 								// Command not found, try ato command
@@ -332,51 +332,51 @@ namespace Telvovio.Support.AdtScriptEngine
 								// before TRY, which is a prefix of it.
 								if (command_text.StartsWith("--##IGNORE", StringComparison.InvariantCultureIgnoreCase))
 								{
-									atd_command = "IGNORE";
+									command_type = "IGNORE";
 								}
 								else if (command_text.StartsWith("--##STOP", StringComparison.InvariantCultureIgnoreCase))
 								{
-									atd_command = "STOP";
+									command_type = "STOP";
 								}
 								else if (command_text.StartsWith("--##NEPIS", StringComparison.InvariantCultureIgnoreCase))
 								{
-									atd_command = "NEPIS";
+									command_type = "NEPIS";
 								}
 								else if (command_text.StartsWith("--##INCLUDE", StringComparison.InvariantCultureIgnoreCase))
 								{
-									atd_command = "INCLUDE";
+									command_type = "INCLUDE";
 								}
 								else if (command_text.StartsWith("--##TRY_INCLUDE", StringComparison.InvariantCultureIgnoreCase))
 								{
-									atd_command = "TRY_INCLUDE";
+									command_type = "TRY_INCLUDE";
 								}
 								else if (command_text.StartsWith("--##MACRO", StringComparison.InvariantCultureIgnoreCase))
 								{
-									atd_command = "MACRO";
+									command_type = "MACRO";
 								}
 								else if (command_text.StartsWith("--##RETURN", StringComparison.InvariantCultureIgnoreCase))
 								{
-									atd_command = "RETURN";
+									command_type = "RETURN";
 								}
 								else if (command_text.StartsWith("--##MESSAGEBOX", StringComparison.InvariantCultureIgnoreCase))
 								{
-									atd_command = "MESSAGEBOX";
+									command_type = "MESSAGEBOX";
 								}
 								else if (command_text.StartsWith("--##ON_ERROR", StringComparison.InvariantCultureIgnoreCase))
 								{
-									atd_command = "ON_ERROR";
+									command_type = "ON_ERROR";
 								}
 								else if (command_text.StartsWith("--##THROW", StringComparison.InvariantCultureIgnoreCase))
 								{
-									atd_command = "THROW";
+									command_type = "THROW";
 								}
 								else if (command_text.StartsWith("--##TRY", StringComparison.InvariantCultureIgnoreCase))
 								{
-									atd_command = "TRY";
+									command_type = "TRY";
 								}
 								else if (command_text.StartsWith("--##CATCH", StringComparison.InvariantCultureIgnoreCase))
 								{
-									atd_command = "CATCH";
+									command_type = "CATCH";
 								}
 								else
 								{
@@ -385,7 +385,7 @@ namespace Telvovio.Support.AdtScriptEngine
 									// empty parameter set.
 									if (command_text.StartsWith("--#", StringComparison.InvariantCultureIgnoreCase))
 									{
-										command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, atd_command, command_text, command_text, this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, this._AdtScriptReader.akt_char_num, command_start_line_num, this._AdtScriptReader.akt_line_num, command_start_line_position_as_char, this._AdtScriptReader.akt_line_char_num, new System.Collections.Generic.Dictionary<string, object>());
+										command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, command_type, command_text, command_text, this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, this._AdtScriptReader.akt_char_num, command_start_line_num, this._AdtScriptReader.akt_line_num, command_start_line_position_as_char, this._AdtScriptReader.akt_line_char_num, new System.Collections.Generic.Dictionary<string, object>());
 										throw new GAdtInvalidSyntaxException(21370096, 21300195, command, command_text);
 									}
 
@@ -393,7 +393,7 @@ namespace Telvovio.Support.AdtScriptEngine
 									if (this._AdtEvalEng.run_rezim == VRUNREZIM._UKAZ_JEN_PREKLAD_UKAZU)
 									{
 										command_text_ready = true;
-										atd_command = "COMMENT";
+										command_type = "COMMENT";
 										do
 										{
 											char_1 = first_in_string_char;
@@ -408,11 +408,11 @@ namespace Telvovio.Support.AdtScriptEngine
 									}
 									else
 									{
-										command_end_line_num = this._AdtScriptReader.akt_char_num;
-										command_end_position_as_char = this._AdtScriptReader.akt_line_num;
+										command_end_position_as_char = this._AdtScriptReader.akt_char_num;
+										command_end_line_num = this._AdtScriptReader.akt_line_num;
 										command_end_line_position_as_char = this._AdtScriptReader.akt_line_char_num;
 
-										command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, atd_command, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_line_num, command_start_line_num, command_end_position_as_char, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
+										command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, command_type, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_position_as_char, command_start_line_num, command_end_line_num, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
 										throw new GAdtInvalidSyntaxException(21370052, 21300106, command, word_str.ToString());
 
 									}
@@ -421,7 +421,7 @@ namespace Telvovio.Support.AdtScriptEngine
 
 						}
 
-						first_cysq_zavorka_is_minused = false;
+						previous_char_is_minus = false;
 						break;
 
 					}
@@ -453,7 +453,7 @@ namespace Telvovio.Support.AdtScriptEngine
 
 								word_str.Append(' ');
 								was_space_character = true;
-								command_bont_line = true;
+								process_char_again = true;
 
 							}
 							else if (first_in_string_char == '\n' || first_in_string_char == '\r' || first_in_string_char == ' ' || first_in_string_char == '\t')
@@ -485,58 +485,58 @@ namespace Telvovio.Support.AdtScriptEngine
 						{
 							case "SELECT ":
 							case "WITH ":
-								atd_command = "SELECT";
+								command_type = "SELECT";
 								break;
 							case "INSERT ":
-								atd_command = "INSERT";
+								command_type = "INSERT";
 								break;
 							case "UPDATE ":
-								atd_command = "UPDATE";
+								command_type = "UPDATE";
 								break;
 							case "UPDATEBLOB ":
-								atd_command = "UPDATEBLOB";
+								command_type = "UPDATEBLOB";
 								break;
 							case "DELETE ":
-								atd_command = "DELETE";
+								command_type = "DELETE";
 								break;
 							case "TRUNCATE ":
-								atd_command = "TRUNCATE";
+								command_type = "TRUNCATE";
 								break;
 							case "CREATE ":
-								atd_command = "CREATE";
+								command_type = "CREATE";
 								break;
 							case "ALTER ":
-								atd_command = "ALTER";
+								command_type = "ALTER";
 								break;
 							case "RENAME ":
-								atd_command = "RENAME";
+								command_type = "RENAME";
 								break;
 							case "DROP ":
-								atd_command = "DROP";
+								command_type = "DROP";
 								break;
 							case "GRANT ":
-								atd_command = "GRANT";
+								command_type = "GRANT";
 								break;
 							case "REVOKE ":
-								atd_command = "REVOKE";
+								command_type = "REVOKE";
 								break;
 							case "SET ":
-								atd_command = "SET";
+								command_type = "SET";
 								break;
 							case "COMMIT ":
-								atd_command = "COMMIT";
+								command_type = "COMMIT";
 								break;
 							case "MERGE ":
-								atd_command = "MERGE";
+								command_type = "MERGE";
 								break;
 							case "ROLLBACK ":
-								atd_command = "ROLLBACK";
+								command_type = "ROLLBACK";
 								break;
 							case "REPEAT ":
-								atd_command = "REPEAT";
+								command_type = "REPEAT";
 								throw new GAdtInvalidSyntaxException(21370061, 21300110, null, word_str.ToString());
 							case "FREPEAT ":
-								atd_command = "FREPEAT";
+								command_type = "FREPEAT";
 								throw new GAdtInvalidSyntaxException(21370062, 21300111, null, word_str.ToString());
 							default:
 								// Command not found, try ato command
@@ -544,30 +544,30 @@ namespace Telvovio.Support.AdtScriptEngine
 
 								if (command_text.StartsWith("LOAD", StringComparison.InvariantCultureIgnoreCase))
 								{
-									atd_command = "LOAD";
+									command_type = "LOAD";
 								}
 								else if (command_text.StartsWith("UNLOAD", StringComparison.InvariantCultureIgnoreCase))
 								{
-									atd_command = "UNLOAD";
+									command_type = "UNLOAD";
 								}
 								else if (command_text.StartsWith("OUTPUT", StringComparison.InvariantCultureIgnoreCase))
 								{
-									atd_command = "OUTPUT";
+									command_type = "OUTPUT";
 								}
 								else
 								{
-									atd_command = "SQL:" + command_text.ToUpper().Trim();
+									command_type = "SQL:" + command_text.ToUpper().Trim();
 								}
 								break;
 						}
 
 						// Marks the command as SQL, so the second phase keeps spaces and skips
 						// directive handling.
-						command_bont_rouzeira = true;
+						command_is_sql = true;
 						break;
 
 					}
-					else if (first_in_string_char == '-' & first_cysq_zavorka_is_minused)
+					else if (first_in_string_char == '-' & previous_char_is_minus)
 					{
 						do
 						{
@@ -578,25 +578,25 @@ namespace Telvovio.Support.AdtScriptEngine
 						}
 						while (!(this._AdtScriptReader.EndOfStream | first_in_string_char == '\n' || first_in_string_char == '\r'));
 
-						first_cysq_zavorka_is_minused = false;
+						previous_char_is_minus = false;
 						char_0 = this._AdtScriptReader.Peek();
 
 					}
-					else if (first_in_string_char == '-' && !first_cysq_zavorka_is_minused && char_0 != null && char_0 != '-')
+					else if (first_in_string_char == '-' && !previous_char_is_minus && char_0 != null && char_0 != '-')
 					{
 
-						command_end_line_num = this._AdtScriptReader.akt_char_num;
-						command_end_position_as_char = this._AdtScriptReader.akt_line_num;
+						command_end_position_as_char = this._AdtScriptReader.akt_char_num;
+						command_end_line_num = this._AdtScriptReader.akt_line_num;
 						command_end_line_position_as_char = this._AdtScriptReader.akt_line_char_num;
 
-						command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, atd_command, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_line_num, command_start_line_num, command_end_position_as_char, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
+						command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, command_type, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_position_as_char, command_start_line_num, command_end_line_num, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
 						throw new GAdtInvalidSyntaxException(21370008, 21300105, (GAdtCommand)null, first_in_string_char.ToString(), word_str.ToString(), this._AdtScriptReader.script_name, script_stack, this._AdtScriptReader.akt_line_num.ToString());
 
 					}
-					else if (first_in_string_char == '-' && !first_cysq_zavorka_is_minused)
+					else if (first_in_string_char == '-' && !previous_char_is_minus)
 					{
 
-						first_cysq_zavorka_is_minused = true;
+						previous_char_is_minus = true;
 
 					}
 					else
@@ -634,11 +634,11 @@ namespace Telvovio.Support.AdtScriptEngine
 										else
 										{
 
-											command_end_line_num = this._AdtScriptReader.akt_char_num;
-											command_end_position_as_char = this._AdtScriptReader.akt_line_num;
+											command_end_position_as_char = this._AdtScriptReader.akt_char_num;
+											command_end_line_num = this._AdtScriptReader.akt_line_num;
 											command_end_line_position_as_char = this._AdtScriptReader.akt_line_char_num;
 
-											command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, atd_command, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_line_num, command_start_line_num, command_end_position_as_char, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
+											command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, command_type, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_position_as_char, command_start_line_num, command_end_line_num, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
 											throw new GAdtInvalidSyntaxException(21370144, 21300215, (GAdtCommand)null, first_in_string_char.ToString(), word_str.ToString(), this._AdtScriptReader.script_name, script_stack, this._AdtScriptReader.akt_line_num.ToString());
 										}
 									}
@@ -648,18 +648,18 @@ namespace Telvovio.Support.AdtScriptEngine
 							}
 							while (!(this._AdtScriptReader.EndOfStream | first_in_string_char == '\n' || first_in_string_char == '\r'));
 
-							first_cysq_zavorka_is_minused = false;
+							previous_char_is_minus = false;
 							char_0 = this._AdtScriptReader.Peek();
 
 						}
 						else
 						{
 
-							command_end_line_num = this._AdtScriptReader.akt_char_num;
-							command_end_position_as_char = this._AdtScriptReader.akt_line_num;
+							command_end_position_as_char = this._AdtScriptReader.akt_char_num;
+							command_end_line_num = this._AdtScriptReader.akt_line_num;
 							command_end_line_position_as_char = this._AdtScriptReader.akt_line_char_num;
 
-							command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, atd_command, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_line_num, command_start_line_num, command_end_position_as_char, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
+							command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, command_type, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_position_as_char, command_start_line_num, command_end_line_num, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
 							throw new GAdtInvalidSyntaxException(21370007, 21300104, command, first_in_string_char.ToString(), word_str.ToString(), this._AdtScriptReader.script_name, this._AdtScriptReader.akt_line_num.ToString());
 
 						}
@@ -672,7 +672,7 @@ namespace Telvovio.Support.AdtScriptEngine
 				// SQL statements are LINE: spaces are kept, there is no @( ) substitution and no
 				// end-keyword check. Directives stay NONE.
 				GAdtCommand.CommandBaseTypeEnum command_part_type = GAdtCommand.CommandBaseTypeEnum.NONE;
-				if (command_bont_rouzeira)
+				if (command_is_sql)
 				{
 					command_part_type = GAdtCommand.CommandBaseTypeEnum.LINE;
 				}
@@ -694,17 +694,17 @@ namespace Telvovio.Support.AdtScriptEngine
 						quotation_mark_closed_now = false;
 						escape_is_opened = false;
 						was_space_character = false;
-						first_cysq_zavorka_is_minused = false;
+						previous_char_is_minus = false;
 
 						break;
 					}
 
 					// Set when the character already in first_in_string_char must be handled
 					// again: after a bind name ended, or after a keyword ended at ';'.
-					if (command_bont_line)
+					if (process_char_again)
 					{
 						// The current character is processed again
-						command_bont_line = false;
+						process_char_again = false;
 					}
 					else
 					{
@@ -745,7 +745,7 @@ namespace Telvovio.Support.AdtScriptEngine
 								quotation_mark_closed_now = false;
 								was_space_character = false;
 								escape_is_opened = false;
-								first_cysq_zavorka_is_minused = false;
+								previous_char_is_minus = false;
 
 								// The number is the dictionary size plus one. It cannot repeat
 								// within one command because every Add raises the count. Single
@@ -779,7 +779,7 @@ namespace Telvovio.Support.AdtScriptEngine
 								// case: ~~ gives ~, ~r gives CR, ~n gives LF and ~t gives tab.
 								// "a~nb" is stored as a, LF, b. A tilde before any other
 								// character, or as the last character, is kept as it is.
-								for (int i = 0, loopTo = combination.Length; i < loopTo; i++)
+								for (int i = 0; i < combination.Length; i++)
 								{
 									char next_char;
 									char curr_char = combination[i];
@@ -866,7 +866,7 @@ namespace Telvovio.Support.AdtScriptEngine
 							quotation_mark_closed_now = false;
 							was_space_character = false;
 							escape_is_opened = false;
-							first_cysq_zavorka_is_minused = false;
+							previous_char_is_minus = false;
 							combination = "";
 
 							continue;
@@ -975,7 +975,7 @@ namespace Telvovio.Support.AdtScriptEngine
 						quotation_mark_closed_now = false;
 						escape_is_opened = false;
 						was_space_character = false;
-						first_cysq_zavorka_is_minused = false;
+						previous_char_is_minus = false;
 
 						m_argument_count++;
 						word_standard_constant = "Bin._cv" + m_argument_count.ToString().PadLeft(this.m_symbol_size - 3, '0');
@@ -1022,7 +1022,7 @@ namespace Telvovio.Support.AdtScriptEngine
 								quotation_mark_closed_now = false;
 								escape_is_opened = false;
 								was_space_character = false;
-								first_cysq_zavorka_is_minused = false;
+								previous_char_is_minus = false;
 								combination = "";
 
 								continue;
@@ -1049,7 +1049,7 @@ namespace Telvovio.Support.AdtScriptEngine
 							quotation_mark_closed_now = false;
 							escape_is_opened = false;
 							was_space_character = false;
-							first_cysq_zavorka_is_minused = false;
+							previous_char_is_minus = false;
 
 							// The character that ended the name is not consumed; it is handled
 							// again on the next pass. So ":var.a," stores var.a and the comma is
@@ -1063,7 +1063,7 @@ namespace Telvovio.Support.AdtScriptEngine
 							combination = "";
 
 							// The current character is processed again in the next cycle
-							command_bont_line = true;
+							process_char_again = true;
 						}
 						else
 						{
@@ -1085,7 +1085,7 @@ namespace Telvovio.Support.AdtScriptEngine
 								quotation_mark_closed_now = false;
 								escape_is_opened = false;
 								was_space_character = false;
-								first_cysq_zavorka_is_minused = false;
+								previous_char_is_minus = false;
 
 								// While _skip_command is set, the reference is written back
 								// unresolved as @(name), so no lookup is made and an unknown name
@@ -1094,7 +1094,7 @@ namespace Telvovio.Support.AdtScriptEngine
 								{
 									word_str.Append("@(" + combination + ")");
 								}
-								else if (bont_word_is_constant)
+								else if (is_let_target)
 								{
 									// Before the '=' of LET or SET the name is the target. It is
 									// lowercased, written as Var.name and defined as VARIANT
@@ -1111,14 +1111,12 @@ namespace Telvovio.Support.AdtScriptEngine
 									string value = Expression.To_string(this._AdtEvalEng.Globals["Var." + combination]);
 									if (value == null)
 									{
-										command_end_line_num = this._AdtScriptReader.akt_char_num;
-										command_end_position_as_char = this._AdtScriptReader.akt_line_num;
+										command_end_position_as_char = this._AdtScriptReader.akt_char_num;
+										command_end_line_num = this._AdtScriptReader.akt_line_num;
 										command_end_line_position_as_char = this._AdtScriptReader.akt_line_char_num;
 
-										command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, atd_command, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_line_num, command_start_line_num, command_end_position_as_char, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
-										var varval_exepct_4 = new GAdtInvalidArgumentException(-131996, 21300085, command, combination);
-										varval_exepct_4.HardError = true;
-										throw varval_exepct_4;
+										command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, command_type, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_position_as_char, command_start_line_num, command_end_line_num, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
+										throw new GAdtInvalidArgumentException(-131996, 21300085, command, combination) { HardError = true };
 									}
 									word_str.Append(value);
 								}
@@ -1139,14 +1137,12 @@ namespace Telvovio.Support.AdtScriptEngine
 										string value = Expression.To_string(this._AdtEvalEng.Variables["Var." + combination]);
 										if (value == null)
 										{
-											command_end_line_num = this._AdtScriptReader.akt_char_num;
-											command_end_position_as_char = this._AdtScriptReader.akt_line_num;
+											command_end_position_as_char = this._AdtScriptReader.akt_char_num;
+											command_end_line_num = this._AdtScriptReader.akt_line_num;
 											command_end_line_position_as_char = this._AdtScriptReader.akt_line_char_num;
 
-											command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, atd_command, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_line_num, command_start_line_num, command_end_position_as_char, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
-											var varval_exepct_5 = new GAdtInvalidArgumentException(-131996, 21300086, command, combination);
-											varval_exepct_5.HardError = true;
-											throw varval_exepct_5;
+											command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, command_type, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_position_as_char, command_start_line_num, command_end_line_num, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
+											throw new GAdtInvalidArgumentException(-131996, 21300086, command, combination) { HardError = true };
 										}
 										word_str.Append(value);
 									}
@@ -1155,14 +1151,12 @@ namespace Telvovio.Support.AdtScriptEngine
 								else
 								{
 									// A name found in neither collection is a hard error.
-									command_end_line_num = this._AdtScriptReader.akt_char_num;
-									command_end_position_as_char = this._AdtScriptReader.akt_line_num;
+									command_end_position_as_char = this._AdtScriptReader.akt_char_num;
+									command_end_line_num = this._AdtScriptReader.akt_line_num;
 									command_end_line_position_as_char = this._AdtScriptReader.akt_line_char_num;
 
-									command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, atd_command, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_line_num, command_start_line_num, command_end_position_as_char, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
-									var varval_exepct_6 = new GAdtInvalidArgumentException(-131997, 21300087, command, combination);
-									varval_exepct_6.HardError = true;
-									throw varval_exepct_6;
+									command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, command_type, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_position_as_char, command_start_line_num, command_end_line_num, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
+									throw new GAdtInvalidArgumentException(-131997, 21300087, command, combination) { HardError = true };
 								}
 
 								quotation_mark_code = ' ';
@@ -1171,11 +1165,11 @@ namespace Telvovio.Support.AdtScriptEngine
 							else if (is_in_func_cv_ca_cu && !IsFirstCharForArgumentName(first_in_string_char))
 							{
 								// Inside @( only name characters may appear before the ')'.
-								command_end_line_num = this._AdtScriptReader.akt_char_num;
-								command_end_position_as_char = this._AdtScriptReader.akt_line_num;
+								command_end_position_as_char = this._AdtScriptReader.akt_char_num;
+								command_end_line_num = this._AdtScriptReader.akt_line_num;
 								command_end_line_position_as_char = this._AdtScriptReader.akt_line_char_num;
 
-								command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, atd_command, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_line_num, command_start_line_num, command_end_position_as_char, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
+								command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, command_type, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_position_as_char, command_start_line_num, command_end_line_num, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
 								throw new GAdtInvalidSyntaxException(-131995, 21300088, command, first_in_string_char.ToString());
 							}
 							else if (is_in_func_cv_ca_cu && IsFirstCharForArgumentName(first_in_string_char))
@@ -1209,7 +1203,7 @@ namespace Telvovio.Support.AdtScriptEngine
 									is_in_func_cv_ca_cu = true;
 
 									combination = "";
-									first_cysq_zavorka_is_minused = false;
+									previous_char_is_minus = false;
 
 									continue;
 								}
@@ -1220,7 +1214,7 @@ namespace Telvovio.Support.AdtScriptEngine
 								// mode a single ';' falls through and stays in the text. The
 								// terminating ';' is never appended; any other last character of
 								// the stream is.
-								if (first_in_string_char == ';' && !double_separ_znak || first_in_string_char == ';' && double_separ_znak && char_0 != null && char_0 == ';' || (first_in_string_char == '\n' || first_in_string_char == '\r') && atd_command == "ENDIF" || this._AdtScriptReader.EndOfStream)
+								if (first_in_string_char == ';' && !double_separ_znak || first_in_string_char == ';' && double_separ_znak && char_0 != null && char_0 == ';' || (first_in_string_char == '\n' || first_in_string_char == '\r') && command_type == "ENDIF" || this._AdtScriptReader.EndOfStream)
 								{
 									command_text_ready = true;
 
@@ -1230,7 +1224,7 @@ namespace Telvovio.Support.AdtScriptEngine
 									quotation_mark_closed_now = false;
 									escape_is_opened = false;
 									was_space_character = false;
-									first_cysq_zavorka_is_minused = false;
+									previous_char_is_minus = false;
 
 									// The second ';' of the pair is consumed here so the next
 									// command does not start with it.
@@ -1256,7 +1250,7 @@ namespace Telvovio.Support.AdtScriptEngine
 										word_str.Append(first_in_string_char);
 
 										was_space_character = true;
-										first_cysq_zavorka_is_minused = false;
+										previous_char_is_minus = false;
 										escape_is_opened = false;
 
 										// // test_code\test01\test01atd15.atd
@@ -1274,7 +1268,7 @@ namespace Telvovio.Support.AdtScriptEngine
 										word_str.Append(' ');
 
 										was_space_character = true;
-										first_cysq_zavorka_is_minused = false;
+										previous_char_is_minus = false;
 										escape_is_opened = false;
 
 										continue;
@@ -1285,7 +1279,7 @@ namespace Telvovio.Support.AdtScriptEngine
 								// The first '-' was written when it was seen. When a second one
 								// follows, the first is removed again and the rest of the line
 								// becomes a comment parameter.
-								if (first_in_string_char == '-' & first_cysq_zavorka_is_minused)
+								if (first_in_string_char == '-' & previous_char_is_minus)
 								{
 
 									// this may be begin comment
@@ -1303,11 +1297,11 @@ namespace Telvovio.Support.AdtScriptEngine
 									{
 										// Inside a directive, "--#" cannot start a nested
 										// directive and is rejected.
-										command_end_line_num = this._AdtScriptReader.akt_char_num;
-										command_end_position_as_char = this._AdtScriptReader.akt_line_num;
+										command_end_position_as_char = this._AdtScriptReader.akt_char_num;
+										command_end_line_num = this._AdtScriptReader.akt_line_num;
 										command_end_line_position_as_char = this._AdtScriptReader.akt_line_char_num;
 
-										command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, atd_command, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_line_num, command_start_line_num, command_end_position_as_char, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
+										command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, command_type, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_position_as_char, command_start_line_num, command_end_line_num, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
 										throw new GAdtInvalidSyntaxException(21370097, 21300196, command, word_str.ToString());
 									}
 
@@ -1362,16 +1356,16 @@ namespace Telvovio.Support.AdtScriptEngine
 									quotation_mark_closed_now = false;
 									escape_is_opened = false;
 									was_space_character = false;
-									first_cysq_zavorka_is_minused = false;
+									previous_char_is_minus = false;
 
 									continue;
 
 								}
-								else if (first_in_string_char == '-' && !first_cysq_zavorka_is_minused)
+								else if (first_in_string_char == '-' && !previous_char_is_minus)
 								{
 									escape_is_opened = false;
 
-									first_cysq_zavorka_is_minused = true;
+									previous_char_is_minus = true;
 
 									word_str.Append(first_in_string_char);
 
@@ -1381,14 +1375,14 @@ namespace Telvovio.Support.AdtScriptEngine
 								else if (first_in_string_char != ' ' && first_in_string_char != '\t')
 								{
 
-									first_cysq_zavorka_is_minused = false;
+									previous_char_is_minus = false;
 
 									// From here on, @(name) references in LET or SET are replaced
 									// by values.
-									if (bont_word_is_constant && first_in_string_char == '=')
+									if (is_let_target && first_in_string_char == '=')
 									{
 										// close constant witch used for creating sharad variable
-										bont_word_is_constant = false;
+										is_let_target = false;
 
 									}
 
@@ -1416,7 +1410,7 @@ namespace Telvovio.Support.AdtScriptEngine
 									{
 
 										// End command checking
-										if (atd_command == "CATCH" || atd_command == "IF" || atd_command == "ELSEIF" || atd_command == "WHILE" || atd_command == "ELSE")
+										if (command_type == "CATCH" || command_type == "IF" || command_type == "ELSEIF" || command_type == "WHILE" || command_type == "ELSE")
 										{
 											// The end keyword is matched as a case-insensitive
 											// suffix of the whole text, checked after each written
@@ -1429,7 +1423,7 @@ namespace Telvovio.Support.AdtScriptEngine
 											// ends in digits ('a'THEN).
 											char pred_slovem = word_str.Length > 4 ? word_str[word_str.Length - 5] : ' ';
 											bool cele_slovo = !char.IsLetter(pred_slovem) && pred_slovem != '_' && pred_slovem != '.' && (char_0 == null || !IsFirstCharForArgumentName(char_0.Value));
-											if (atd_command == "CATCH" && word_str.EndsWith(")", StringComparison.InvariantCultureIgnoreCase) || atd_command == "IF" && cele_slovo && word_str.EndsWith("THEN", StringComparison.InvariantCultureIgnoreCase) || atd_command == "ELSEIF" && cele_slovo && word_str.EndsWith("THEN", StringComparison.InvariantCultureIgnoreCase) || atd_command == "WHILE" && cele_slovo && word_str.EndsWith("LOOP", StringComparison.InvariantCultureIgnoreCase) || atd_command == "ELSE")
+											if (command_type == "CATCH" && word_str.EndsWith(")", StringComparison.InvariantCultureIgnoreCase) || command_type == "IF" && cele_slovo && word_str.EndsWith("THEN", StringComparison.InvariantCultureIgnoreCase) || command_type == "ELSEIF" && cele_slovo && word_str.EndsWith("THEN", StringComparison.InvariantCultureIgnoreCase) || command_type == "WHILE" && cele_slovo && word_str.EndsWith("LOOP", StringComparison.InvariantCultureIgnoreCase) || command_type == "ELSE")
 											{
 
 												command_text_ready = true;
@@ -1458,30 +1452,30 @@ namespace Telvovio.Support.AdtScriptEngine
 				// A literal still open at the end is a syntax error.
 				if (quotation_mark_is_opened)
 				{
-					command_end_line_num = this._AdtScriptReader.akt_char_num;
-					command_end_position_as_char = this._AdtScriptReader.akt_line_num;
+					command_end_position_as_char = this._AdtScriptReader.akt_char_num;
+					command_end_line_num = this._AdtScriptReader.akt_line_num;
 					command_end_line_position_as_char = this._AdtScriptReader.akt_line_char_num;
 
-					command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, atd_command, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_line_num, command_start_line_num, command_end_position_as_char, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
+					command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, command_type, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_position_as_char, command_start_line_num, command_end_line_num, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
 					throw new GAdtInvalidSyntaxException(21370004, 21300101, command);
 				}
 
 				if (quotation_mark_closed_now)
 				{
-					command_end_line_num = this._AdtScriptReader.akt_char_num;
-					command_end_position_as_char = this._AdtScriptReader.akt_line_num;
+					command_end_position_as_char = this._AdtScriptReader.akt_char_num;
+					command_end_line_num = this._AdtScriptReader.akt_line_num;
 					command_end_line_position_as_char = this._AdtScriptReader.akt_line_char_num;
 
-					command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, atd_command, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_line_num, command_start_line_num, command_end_position_as_char, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
+					command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, command_type, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_position_as_char, command_start_line_num, command_end_line_num, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
 					throw new GAdtInvalidSyntaxException(21370005, 21300102, command);
 				}
 				else if (escape_is_opened)
 				{
-					command_end_line_num = this._AdtScriptReader.akt_char_num;
-					command_end_position_as_char = this._AdtScriptReader.akt_line_num;
+					command_end_position_as_char = this._AdtScriptReader.akt_char_num;
+					command_end_line_num = this._AdtScriptReader.akt_line_num;
 					command_end_line_position_as_char = this._AdtScriptReader.akt_line_char_num;
 
-					command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, atd_command, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_line_num, command_start_line_num, command_end_position_as_char, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
+					command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, command_type, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_position_as_char, command_start_line_num, command_end_line_num, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
 					throw new GAdtInvalidSyntaxException(21370006, 21300103, command);
 				}
 
@@ -1492,21 +1486,21 @@ namespace Telvovio.Support.AdtScriptEngine
 					// Text that stopped without being marked ready is rejected.
 					if (!command_text_ready)
 					{
-						command_end_line_num = this._AdtScriptReader.akt_char_num;
-						command_end_position_as_char = this._AdtScriptReader.akt_line_num;
+						command_end_position_as_char = this._AdtScriptReader.akt_char_num;
+						command_end_line_num = this._AdtScriptReader.akt_line_num;
 						command_end_line_position_as_char = this._AdtScriptReader.akt_line_char_num;
 
-						command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, atd_command, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_line_num, command_start_line_num, command_end_position_as_char, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
+						command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, command_type, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_position_as_char, command_start_line_num, command_end_line_num, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
 						throw new GAdtInvalidSyntaxException(21370003, 21300100, command);
 					}
 					else
 					{
 
-						command_end_line_num = this._AdtScriptReader.akt_char_num;
-						command_end_position_as_char = this._AdtScriptReader.akt_line_num;
+						command_end_position_as_char = this._AdtScriptReader.akt_char_num;
+						command_end_line_num = this._AdtScriptReader.akt_line_num;
 						command_end_line_position_as_char = this._AdtScriptReader.akt_line_char_num;
 
-						command = new GAdtCommand(command_part_type, atd_command, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_line_num, command_start_line_num, command_end_position_as_char, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
+						command = new GAdtCommand(command_part_type, command_type, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_position_as_char, command_start_line_num, command_end_line_num, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
 
 					}
 
@@ -1516,28 +1510,24 @@ namespace Telvovio.Support.AdtScriptEngine
 
 
 			}
-			catch (GAdtException internalExceptionVar)
+			catch (GAdtException ex)
 			{
 
 				// An exception thrown with a null command gets one built from the current state,
 				// so every GAdtException leaving here carries the script name, stack and position.
-				if (internalExceptionVar.AdtCommand == null)
+				if (ex.AdtCommand == null)
 				{
 
-					command_end_line_num = this._AdtScriptReader.akt_char_num;
-					command_end_position_as_char = this._AdtScriptReader.akt_line_num;
+					command_end_position_as_char = this._AdtScriptReader.akt_char_num;
+					command_end_line_num = this._AdtScriptReader.akt_line_num;
 					command_end_line_position_as_char = this._AdtScriptReader.akt_line_char_num;
 
-					command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, atd_command, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_line_num, command_start_line_num, command_end_position_as_char, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
-					internalExceptionVar.AdtCommand = command;
+					command = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.DOUBLE_LINE, command_type, word_str.ToString(), this._AdtScriptReader.command_text_orig.ToString(), this.script_name, this.script_stack, command_start_position_as_byte, command_start_position_as_byte_peek, this.stream_end_position, command_start_position_as_char, command_end_position_as_char, command_start_line_num, command_end_line_num, command_start_line_position_as_char, command_end_line_position_as_char, cmd_parameters);
+					ex.AdtCommand = command;
 				}
 
-				throw internalExceptionVar;
+				throw ex;
 
-			}
-			catch
-			{
-				throw;
 			}
 
 			return command;

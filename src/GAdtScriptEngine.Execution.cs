@@ -21,7 +21,7 @@ namespace Telvovio.Support.AdtScriptEngine
             bool opakuj = false;
 
             
-            bool krok_2 = false;
+            bool obnov_pripojeni = false;
             bool dbrolbacknonok = false;
             // Caps the reconnect-and-retry path at three attempts. After that a connection loss no
             // longer triggers a reconnect at the top of the loop.
@@ -29,12 +29,12 @@ namespace Telvovio.Support.AdtScriptEngine
             do
             {
                 opakuj = false;
-                // krok_2 is set only by the catch block when the error falls into the
+                // obnov_pripojeni is set only by the catch block when the error falls into the
                 // ConnectionLost category. The reconnect happens here, before the command runs
                 // again, not inside the catch.
-                if (krok_2 && re_count > 0)
+                if (obnov_pripojeni && re_count > 0)
                 {
-                    krok_2 = false;
+                    obnov_pripojeni = false;
                     re_count--;
                     // The log and reconnect go through the engine field _AdtEvalEng, while the
                     // rest of the method uses the a_AdtEvalEng parameter.
@@ -104,8 +104,8 @@ namespace Telvovio.Support.AdtScriptEngine
                 {
                     // Each catch starts with no pending reconnect. It is set again only if this
                     // exception is classified as a lost connection.
-                    krok_2 = false;
-                    bool dbreconnectfail = false;
+                    obnov_pripojeni = false;
+                    bool tvrda_chyba = false;
                     try
                     {
                         // On Informix, SQL error -458 marks the transaction as gone. The flag
@@ -128,7 +128,7 @@ namespace Telvovio.Support.AdtScriptEngine
                     {
                         // A failure while classifying the error turns it into a hard error, which
                         // is logged and rethrown instead of offered for recovery.
-                        dbreconnectfail = true;
+                        tvrda_chyba = true;
                     }
 
                     try
@@ -145,20 +145,20 @@ namespace Telvovio.Support.AdtScriptEngine
                             // like any other.
                             if ((int?)t.exceptionCategory == (int)GDBCommon.ErrorCategoryEnum.ConnectionLost && re_count > 0)
                             {
-                                krok_2 = true;
+                                obnov_pripojeni = true;
                                 opakuj = true;
                             }                            
                         }
                     }
                     catch
                     {
-                        dbreconnectfail = true;
+                        tvrda_chyba = true;
                     }
 
                     // Everything below normalises the exception into a number, a description and
                     // an SQL text. Then it chooses between a script catch block, quietly going on,
                     // a hard stop, or asking the user.
-                    if (!krok_2)
+                    if (!obnov_pripojeni)
                     {
                         try
                         {
@@ -271,7 +271,7 @@ namespace Telvovio.Support.AdtScriptEngine
 
                                     ex = adt;                                
                                 }
-                                dbreconnectfail = true;
+                                tvrda_chyba = true;
                                 
                             }
 
@@ -280,14 +280,14 @@ namespace Telvovio.Support.AdtScriptEngine
                             GAdtException ev_ex = ex as GAdtException;
                             if (ev_ex != null && ev_ex.HardError)
                             {
-                                dbreconnectfail = true;
+                                tvrda_chyba = true;
                             }
                             // An invalid-script error is treated as hard only when error stop is
                             // active for its number. Otherwise it may be ignored like any other
                             // error.
                             if (ex is GAdtInvalidScriptException && a_AdtEvalEng.TestErrStop(ev_err_num))
                             {
-                                dbreconnectfail = true;
+                                tvrda_chyba = true;
                             }
                         
                             // The log text replaces constant symbols with their substituted
@@ -346,7 +346,7 @@ namespace Telvovio.Support.AdtScriptEngine
 
                             // A pending script TRY takes priority over error-stop and user
                             // prompts. Hard errors still skip it.
-                            if (!dbreconnectfail && _try_stack.Count > 0)
+                            if (!tvrda_chyba && _try_stack.Count > 0)
                             {
                                 string lbl_catch = Hledej_Catch();
                                 // With try frames on the stack but no catch label found, the
@@ -365,7 +365,7 @@ namespace Telvovio.Support.AdtScriptEngine
                                 dalsi_cmd = true;
 
                             }
-                            else if (!dbreconnectfail && !a_AdtEvalEng.TestErrStop(ev_err_num))
+                            else if (!tvrda_chyba && !a_AdtEvalEng.TestErrStop(ev_err_num))
                             {
                                 a_prikaz.CommandStopedWithError(ex);
                                 AfterCommandExecuted?.Invoke(a_prikaz);
@@ -374,7 +374,7 @@ namespace Telvovio.Support.AdtScriptEngine
                             {
                                 // A hard error is logged in full, shown in a GUI when there is
                                 // one, and always rethrown.
-                                if (dbreconnectfail)
+                                if (tvrda_chyba)
                                 {
                                     StringBuilder strb = new StringBuilder();
                                     strb.AppendLine("CHYBA ve scriptu: " + a_prikaz.script_name);

@@ -19,14 +19,14 @@ namespace Telvovio.Support.AdtScriptEngine
         /// Builds a child engine for a nested or included script. The command time totals, display
         /// handler and GUI flag come from the parent script engine, while the call stack, task id
         /// and include, load and file handlers come from the parent evaluation engine.
-        /// a_ParentAdtScrEng and a_ParentEventEngin must both be non-null, or construction fails.
+        /// a_ParentAdtScrEng and a_ParentEvalEng must both be non-null, or construction fails.
         /// </summary>
         public GAdtScriptEngine(
             IGAdtScriptSourceManager a_scriptManager,
             IGAdtScriptReader a_AdtScriptReader,
             CancellationToken a_cancelation_token,
             GAdtScriptEngine a_ParentAdtScrEng,
-            GEvaluationEngine a_ParentEventEngin,
+            GEvaluationEngine a_ParentEvalEng,
             bool a_is_macro
           )
         {
@@ -39,9 +39,9 @@ namespace Telvovio.Support.AdtScriptEngine
 
             _ParentAdtScrEng = a_ParentAdtScrEng;
 
-            _AdtEvalEng = new GAdtEvaluationEngine(_cancelation_token, _script_name, a_ParentEventEngin, a_is_macro);
-            _AdtEvalEng.script_stack = a_ParentEventEngin.script_stack + Environment.NewLine + _script_name;
-            _AdtEvalEng.task_id = a_ParentEventEngin.task_id;
+            _AdtEvalEng = new GAdtEvaluationEngine(_cancelation_token, _script_name, a_ParentEvalEng, a_is_macro);
+            _AdtEvalEng.script_stack = a_ParentEvalEng.script_stack + Environment.NewLine + _script_name;
+            _AdtEvalEng.task_id = a_ParentEvalEng.task_id;
 
             // Expression caching is always off for child engines.
             _AdtEvalEng.CacheExpressions = false;
@@ -50,11 +50,11 @@ namespace Telvovio.Support.AdtScriptEngine
             _AdtEvalEng.OnDatabaseChanged = DatabaseChanged;
 
             _AdtEvalEng.OnDisplayRequred = a_ParentAdtScrEng.OnDisplayRequred;
-            _AdtEvalEng.OnIncludeRequred = a_ParentEventEngin.OnIncludeRequred;
-            _AdtEvalEng.OnLoadScriptRequred = a_ParentEventEngin.OnLoadScriptRequred;
-            _AdtEvalEng.OnUnLoadScriptRequred = a_ParentEventEngin.OnUnLoadScriptRequred;
+            _AdtEvalEng.OnIncludeRequred = a_ParentEvalEng.OnIncludeRequred;
+            _AdtEvalEng.OnLoadScriptRequred = a_ParentEvalEng.OnLoadScriptRequred;
+            _AdtEvalEng.OnUnLoadScriptRequred = a_ParentEvalEng.OnUnLoadScriptRequred;
             _AdtEvalEng.OnVarReadFromSqlRequred = VarReadFromSqlRequred;
-            _AdtEvalEng.OnGetFileRequred = a_ParentEventEngin.OnGetFileRequred;
+            _AdtEvalEng.OnGetFileRequred = a_ParentEvalEng.OnGetFileRequred;
 
             is_gui = a_ParentAdtScrEng.is_gui;
 
@@ -67,17 +67,17 @@ namespace Telvovio.Support.AdtScriptEngine
             }
             else if (a_scriptManager.ScriptSource == "editor" && a_scriptManager.ScriptExists(_script_name))
             {
-                _AdtEvalEng.SetVar("Var.file_path", a_ParentEventEngin.GetVar("Var.file_path"));
+                _AdtEvalEng.SetVar("Var.file_path", a_ParentEvalEng.GetVar("Var.file_path"));
                 _AdtEvalEng.SetVar("Var.full_file_path", _script_name);
                 _AdtEvalEng.SetVar("Var.file_name", Path.GetFileName(_script_name));
             }
             else if(a_scriptManager.ScriptExists(_script_name))
             {
-                _AdtEvalEng.SetVar("Var.file_path", a_ParentEventEngin.GetVar("Var.file_path"));
+                _AdtEvalEng.SetVar("Var.file_path", a_ParentEvalEng.GetVar("Var.file_path"));
                 // When the source is neither a file nor the editor, the script is placed in the
                 // parent's folder. Example: a parent path of "C:\\s\\" and a name of "a.sql" give
                 // "C:\\s\\a.sql".
-                _AdtEvalEng.SetVar("Var.full_file_path", a_ParentEventEngin.GetVar("Var.file_path") + Path.GetFileName(_script_name));
+                _AdtEvalEng.SetVar("Var.full_file_path", a_ParentEvalEng.GetVar("Var.file_path") + Path.GetFileName(_script_name));
                 _AdtEvalEng.SetVar("Var.file_name", Path.GetFileName(_script_name));
             }
             else 
@@ -210,7 +210,7 @@ namespace Telvovio.Support.AdtScriptEngine
 
             char v_znak;
             String v_adt_command = "";
-            String v_If_str = "";
+            String v_command_type = "";
             bool v_je_znak = false;
             long from_byte = 0;
             long to_byte = 0;
@@ -319,153 +319,153 @@ namespace Telvovio.Support.AdtScriptEngine
                 // and both LET and SET map to "LET".
                 if (v_adt_command.Equals("--##", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "FUNCTION";
+                    v_command_type = "FUNCTION";
                 }
                 else if (v_adt_command.Equals("--##LET", StringComparison.InvariantCultureIgnoreCase) || v_adt_command.Equals("--##SET", StringComparison.InvariantCultureIgnoreCase) )
                 {
-                    v_If_str = "LET";
+                    v_command_type = "LET";
                 }
                 else if (v_adt_command.Equals("--##DEFINE", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "DEFINE";
+                    v_command_type = "DEFINE";
                 }
                 else if (v_adt_command.Equals("--##IF", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "IF";
+                    v_command_type = "IF";
                 }
                 else if (v_adt_command.Equals("--##DO_WHILE", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "WHILE";
+                    v_command_type = "WHILE";
                 }
                 else if (v_adt_command.Equals("--##ENDIF", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "ENDIF";
+                    v_command_type = "ENDIF";
                 }
                 else if (v_adt_command.Equals("--##ELSEIF", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "ELSEIF";
+                    v_command_type = "ELSEIF";
                 }
                 else if (v_adt_command.Equals("--##ELSE", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "ELSE";
+                    v_command_type = "ELSE";
                 }
                 else if (v_adt_command.Equals("--##TRY", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "TRY";
+                    v_command_type = "TRY";
                 }
                 else if (v_adt_command.Equals("--##CATCH", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "CATCH";
+                    v_command_type = "CATCH";
                 }
                 else if (v_adt_command.Equals("--##FINALLY", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "FINALLY";
+                    v_command_type = "FINALLY";
                 }
                 else if (v_adt_command.Equals("--##ENDTRY", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "ENDTRY";
+                    v_command_type = "ENDTRY";
                 }
                 
                 else if (v_adt_command.Equals("--##END_LOOP", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "ENDLOOP";
+                    v_command_type = "ENDLOOP";
                 }
                 else if (v_adt_command.Equals("--##EXIT", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "EXIT";
+                    v_command_type = "EXIT";
                 }
                 else if (v_adt_command.Equals("--##CONTINUE", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "CONTINUE";
+                    v_command_type = "CONTINUE";
                 }
                 else if (v_adt_command.Equals("--##KONEC", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "KONEC";
+                    v_command_type = "KONEC";
                 }
                 else if (v_adt_command.Equals("--##HALT", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "HALT";
+                    v_command_type = "HALT";
                 }
                 else if (v_adt_command.Equals("--##STOP", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "STOP";
+                    v_command_type = "STOP";
                 }
                 else if (v_adt_command.Equals("--##ZUDPARAM", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "ZUDPARAM";
+                    v_command_type = "ZUDPARAM";
                 }
                 else if (v_adt_command.Equals("--##COMMIT", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "COMMIT";
+                    v_command_type = "COMMIT";
                 }
                 else if (v_adt_command.Equals("--##ROLLBACK", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "ROLLBACK";
+                    v_command_type = "ROLLBACK";
                 }
                 else if (v_adt_command.Equals("--##RECONNECT", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "RECONNECT";
+                    v_command_type = "RECONNECT";
                 }
                 else if (v_adt_command.Equals("--##MACRO", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "MACRO";
+                    v_command_type = "MACRO";
                 }
                 else if (v_adt_command.Equals("--##RETURN", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "RETURN";
+                    v_command_type = "RETURN";
                 }
                 else if (v_adt_command.Equals("--##MESSAGEBOX", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "MESSAGEBOX";
+                    v_command_type = "MESSAGEBOX";
                 }
                 else if (v_adt_command.Equals("--##ERROR", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "ERROR";
+                    v_command_type = "ERROR";
                 }
                 else if (v_adt_command.Equals("--##SEPAR", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "SEPAR";
+                    v_command_type = "SEPAR";
                 }
                 else if (v_adt_command.Equals("--##MULTITASK", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "MULTITASK";
+                    v_command_type = "MULTITASK";
                 } 
                 else if (v_adt_command.Equals("--##COMMENT", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "COMMENT";
+                    v_command_type = "COMMENT";
                 }
                 else if (v_adt_command.Equals("--##REPEAT", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "REPEAT";
+                    v_command_type = "REPEAT";
                 }
                 else if (v_adt_command.Equals("--##IGNORE", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "IGNORE";
+                    v_command_type = "IGNORE";
                 }
                 else if (v_adt_command.Equals("--##NEPIS", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "NEPIS";
+                    v_command_type = "NEPIS";
                 }
                 else if (v_adt_command.Equals("--##INCLUDE", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "INCLUDE";
+                    v_command_type = "INCLUDE";
                 }
                 else if (v_adt_command.Equals("--##TRY_INCLUDE", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "TRY_INCLUDE";
+                    v_command_type = "TRY_INCLUDE";
                 }
                 else if (v_adt_command.Equals("--##ON_ERROR", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "ON_ERROR";
+                    v_command_type = "ON_ERROR";
                 }
                 else if (v_adt_command.Equals("--##THROW", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    v_If_str = "THROW";
+                    v_command_type = "THROW";
                 }
                 else if (v_adt_command.Equals("--#", StringComparison.InvariantCultureIgnoreCase))
                 {
                     //>>2015-05-21 Ticket:#9074 - špatně definovaný direktivni komentář
-                    v_prikaz = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.COMMENT, v_If_str, V_adt_text, V_adt_text, this.script_name, this.script_stack, from_byte, to_byte, stream_end_position, from_char_num, _AdtScriptReader.akt_char_num, from_line, _AdtScriptReader.akt_line_num, from_line_char_num, _AdtScriptReader.akt_line_char_num, new Dictionary<string, object>());
+                    v_prikaz = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.COMMENT, v_command_type, V_adt_text, V_adt_text, this.script_name, this.script_stack, from_byte, to_byte, stream_end_position, from_char_num, _AdtScriptReader.akt_char_num, from_line, _AdtScriptReader.akt_line_num, from_line_char_num, _AdtScriptReader.akt_line_char_num, new Dictionary<string, object>());
                     throw new GAdtInvalidSyntaxException(21370095, 21300195, v_prikaz, V_adt_text);
                 }
 
@@ -475,15 +475,15 @@ namespace Telvovio.Support.AdtScriptEngine
             }
             else
             {
-                v_If_str = "COMMENT";
+                v_command_type = "COMMENT";
             }
 
             V_adt_text = V_adt_text.Trim();
-            int to_char_num1 = _AdtScriptReader.akt_char_num;
-            int to_line1 = _AdtScriptReader.akt_line_num;
-            int to_line_char_num1 = _AdtScriptReader.akt_line_char_num;
+            int to_char_num = _AdtScriptReader.akt_char_num;
+            int to_line = _AdtScriptReader.akt_line_num;
+            int to_line_char_num = _AdtScriptReader.akt_line_char_num;
 
-            v_prikaz = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.COMMENT, v_If_str, V_adt_text, V_adt_text, this.script_name, this.script_stack, from_byte, to_byte, stream_end_position, from_char_num, to_char_num1, from_line, to_line1, from_line_char_num, to_line_char_num1, new Dictionary<string, object>());
+            v_prikaz = new GAdtCommand(GAdtCommand.CommandBaseTypeEnum.COMMENT, v_command_type, V_adt_text, V_adt_text, this.script_name, this.script_stack, from_byte, to_byte, stream_end_position, from_char_num, to_char_num, from_line, to_line, from_line_char_num, to_line_char_num, new Dictionary<string, object>());
 
             return v_prikaz;
         }

@@ -45,7 +45,7 @@ namespace Telvovio.Support.AdtScriptEngine
                 // The exception is rethrown unless the handler script's first return value is the
                 // boolean true. Any other value, a non-bool value, no return value or no handler
                 // at all keeps the failure.
-                bool v_catched = true;
+                bool v_rethrow = true;
                 try
                 {
                     if (!string.IsNullOrWhiteSpace(this._AdtEvalEng.error_script_name))
@@ -76,16 +76,9 @@ namespace Telvovio.Support.AdtScriptEngine
                         GAdtIncludeResponse v_IncResp = this.RunInclude(v_IncReq);
                         if (v_IncResp.returnValues.Count() > 0)
                         {
-                            var v_chat_value = v_IncResp.returnValues[0];
-                            bool v_chatched_b = false;
-                            if (v_chat_value is bool)
+                            if (v_IncResp.returnValues[0] is true)
                             {
-                                v_chatched_b = (bool)v_chat_value;
-                            }
-
-                            if (v_chat_value is bool && v_chatched_b)
-                            {
-                                v_catched = false;
+                                v_rethrow = false;
                             }
                         }
                     }
@@ -94,7 +87,7 @@ namespace Telvovio.Support.AdtScriptEngine
                 {
                 }
 
-                if (v_catched)
+                if (v_rethrow)
                 {
                     // A bare throw keeps the original stack trace of the script error.
                     throw;
@@ -129,7 +122,7 @@ namespace Telvovio.Support.AdtScriptEngine
             }
             catch (GAdtException v_ex)
             {
-                bool v_catched = true;
+                bool v_rethrow = true;
                 try
                 {
                     if (!string.IsNullOrWhiteSpace(this._AdtEvalEng.error_script_name))
@@ -156,16 +149,9 @@ namespace Telvovio.Support.AdtScriptEngine
                         GAdtIncludeResponse v_IncResp = this.RunInclude(v_IncReq);
                         if (v_IncResp.returnValues.Count() > 0)
                         {
-                            var v_chat_value = v_IncResp.returnValues[0];
-                            bool v_chatched_b = false;
-                            if (v_chat_value is bool)
+                            if (v_IncResp.returnValues[0] is true)
                             {
-                                v_chatched_b = (bool)v_chat_value;
-                            }
-
-                            if (v_chat_value is bool && v_chatched_b)
-                            {
-                                v_catched = false;
+                                v_rethrow = false;
                             }
                         }
                     }
@@ -174,7 +160,7 @@ namespace Telvovio.Support.AdtScriptEngine
                 {
                 }
 
-                if (v_catched)
+                if (v_rethrow)
                 {
                     throw;
                 }

@@ -164,7 +164,7 @@ namespace Telvovio.Support.AdtScriptEngine
                 // Target names are taken again from the uppercased text between "--##LET" and "=".
                 // Unlike var_names, empty entries are kept here, so "a,,b" counts as three
                 // targets.
-                string[] varVaraibles = GStrFce.CutFromTo(a_prikaz.command_text, a_prikaz.command_text.ToUpper(), "--##LET", "=", false).Split(new char[] { ',' });
+                string[] varVariables = GStrFce.CutFromTo(a_prikaz.command_text, a_prikaz.command_text.ToUpper(), "--##LET", "=", false).Split(new char[] { ',' });
                 // The command type is switched to INCLUDE only for the call and then set back to
                 // LET. The switch is skipped if the include halts or the count check throws.
                 a_prikaz.command_type = "INCLUDE";
@@ -172,7 +172,7 @@ namespace Telvovio.Support.AdtScriptEngine
                 if (IsHalt) return false;
                 // The include must return exactly one value per target. For example, two targets
                 // and three returned values is a hard error.
-                if (objectVariables.Count != varVaraibles.Length)
+                if (objectVariables.Count != varVariables.Length)
                 {
                     {
                         GAdtInvalidArgumentException e1 = new GAdtInvalidArgumentException(
@@ -180,7 +180,7 @@ namespace Telvovio.Support.AdtScriptEngine
                                 , 21300115
                                 , a_prikaz
                                 ,objectVariables.Count.ToString(),
-                                varVaraibles.Length.ToString())
+                                varVariables.Length.ToString())
                         { HardError = true };
 
                         throw e1;
@@ -189,7 +189,7 @@ namespace Telvovio.Support.AdtScriptEngine
 
                 for (int i = 0; i < objectVariables.Count; i++)
                 {
-                    a_AdtEvalEng.SetVar(varVaraibles[i], objectVariables[i]);
+                    a_AdtEvalEng.SetVar(varVariables[i], objectVariables[i]);
                 }
                 a_prikaz.command_type = "LET";
                 // test SQL

@@ -20,17 +20,17 @@ namespace Telvovio.Support.AdtScriptEngine
 
             string subCguid = null;
 
-            string var_subCommanGuidTxt = null;
+            string var_subCommandGuidTxt = null;
             // The third underscore-separated part of adlName is taken as the sub-command id. It is
             // used directly only when it is exactly 12 characters and starts with "GDEV";
             // otherwise it is resolved by name below.
             var array = adlName.Split('_');
             if (array.Length > 2)
             {
-                var_subCommanGuidTxt = array[2];
-                if (var_subCommanGuidTxt.Length == 12 && var_subCommanGuidTxt.StartsWith("GDEV")) //NOTE muze byt i jineho vzoru? je to az prilis specificke
+                var_subCommandGuidTxt = array[2];
+                if (var_subCommandGuidTxt.Length == 12 && var_subCommandGuidTxt.StartsWith("GDEV")) //NOTE muze byt i jineho vzoru? je to az prilis specificke
                 {
-                    subCguid = var_subCommanGuidTxt;
+                    subCguid = var_subCommandGuidTxt;
                 }
             }
 
@@ -38,9 +38,9 @@ namespace Telvovio.Support.AdtScriptEngine
             int? count;
          //NOTE#2 spglobalni transakce v confu co tohle vyuziva. Nepocitam na ni, proto nejdriv SELECT COUNT..
 
-                if (string.IsNullOrWhiteSpace(subCguid) && !string.IsNullOrWhiteSpace(var_subCommanGuidTxt))
+                if (string.IsNullOrWhiteSpace(subCguid) && !string.IsNullOrWhiteSpace(var_subCommandGuidTxt))
                 {
-                    var name_txt = new GDbTypeList { var_subCommanGuidTxt };
+                    var name_txt = new GDbTypeList { var_subCommandGuidTxt };
                     count = database.SQL.SelectCount("SELECT Count(*) FROM vas.ginsgdt WHERE nazev = ? ", name_txt.ToArray());
                     if (1 == count)
                     {
