@@ -109,7 +109,7 @@ namespace Telvovio.Support.AdtScriptEngine
                 {
                     l_sb.AppendLine();
                     l_sb.Append("Error number: ");
-                    l_sb.Append((object)le.AdtErrNumber);
+                    l_sb.Append(le.AdtErrNumber);
                     l_sb.AppendLine();
                     l_sb.Append("Error text: ");
                     l_sb.Append(le.AdtErrText);

@@ -65,18 +65,7 @@ namespace Telvovio.Support.AdtScriptEngine
                         }
 
 
-                        // Every catch rethrows with a bare throw, preserving the original stack
-                        // trace; the order matters only because the more specific script
-                        // exceptions must precede Exception.
-                        try {
-                            script_engine.Run();
-                        } catch (GAdtSqlCommandException) {
-                            throw;
-                        } catch (GAdtException) {
-                            throw;
-                        } catch (Exception) {
-                            throw;
-                        }
+                        script_engine.Run();
                         foreach (KeyValuePair<string, object> kvp in script_engine.AdtEvalEng.OutputVariables) {
                             // The final argument false is passed through unchanged; a value the
                             // converter cannot map aborts the whole call with
@@ -142,15 +131,7 @@ namespace Telvovio.Support.AdtScriptEngine
                         }
                         script_engine.AdtEvalEng.DataContext = a_dataContext;
 
-                        try {
-                            script_engine.Run();
-                        } catch (GAdtSqlCommandException) {
-                            throw;
-                        } catch (GAdtException) {
-                            throw;
-                        } catch (Exception) {    
-                            throw;
-                        }
+                        script_engine.Run();
                         foreach (KeyValuePair<string, object> kvp in script_engine.AdtEvalEng.OutputVariables) {
                             // Same conversion rules as the resource overload: an unconvertible
                             // value or an unlisted declared type aborts the call.
@@ -209,15 +190,7 @@ namespace Telvovio.Support.AdtScriptEngine
                             }
                         }
 
-                        try {
-                            script_engine.Run();
-                        } catch (GAdtSqlCommandException) {
-                            throw;
-                        } catch (GAdtException) {
-                            throw;
-                        } catch (Exception) {
-                            throw;
-                        }
+                        script_engine.Run();
                         foreach (KeyValuePair<string, object> kvp in script_engine.AdtEvalEng.OutputVariables) {
 
                             o_output.Add(kvp.Key, kvp.Value);
@@ -256,15 +229,7 @@ namespace Telvovio.Support.AdtScriptEngine
                         }
                         script_engine.AdtEvalEng.DataContext = a_dataContext;
 
-                        try {
-                            script_engine.Run();
-                        } catch (GAdtSqlCommandException) {
-                            throw;
-                        } catch (GAdtException) {
-                            throw;
-                        } catch (Exception) {
-                            throw;
-                        }
+                        script_engine.Run();
                         foreach (KeyValuePair<string, object> kvp in script_engine.AdtEvalEng.OutputVariables) {
                             
                             o_output.Add(kvp.Key, kvp.Value);
@@ -394,15 +359,7 @@ namespace Telvovio.Support.AdtScriptEngine
                         }
                         script_engine.AdtEvalEng.DataContext = a_dataContext;
 
-                        try {
-                            script_engine.Run();
-                        } catch (GAdtSqlCommandException) {
-                            throw;
-                        } catch (GAdtException) {
-                            throw;
-                        } catch (Exception) {
-                            throw;
-                        }
+                        script_engine.Run();
                         foreach (KeyValuePair<string, object> kvp in script_engine.AdtEvalEng.OutputVariables) {
 
                             o_output.Add(kvp.Key, kvp.Value);
@@ -439,15 +396,7 @@ namespace Telvovio.Support.AdtScriptEngine
                         }
                         script_engine.AdtEvalEng.DataContext = a_dataContext;
 
-                        try {
-                            script_engine.Run();
-                        } catch (GAdtSqlCommandException) {
-                            throw;
-                        } catch (GAdtException) {
-                            throw;
-                        } catch (Exception) {
-                            throw;
-                        }
+                        script_engine.Run();
                         foreach (KeyValuePair<string, object> kvp in script_engine.AdtEvalEng.OutputVariables) {
 
                             o_output.Add(kvp.Key, kvp.Value);

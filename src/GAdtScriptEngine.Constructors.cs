@@ -126,8 +126,8 @@ namespace Telvovio.Support.AdtScriptEngine
             _AdtEvalEng.SetLVar("Var.last_sql_cmd_duration", 0);
             // The totals are stored as long, while the duration of the last command is int, so
             // sums of many commands do not overflow an int.
-            _AdtEvalEng.SetGVar("Var.total_cmd_duration", (long)0);
-            _AdtEvalEng.SetGVar("Var.total_sql_cmd_duration", (long)0);
+            _AdtEvalEng.SetGVar("Var.total_cmd_duration", 0L);
+            _AdtEvalEng.SetGVar("Var.total_sql_cmd_duration", 0L);
             _AdtEvalEng.SetLVar("Var.log_file", "");
             _AdtEvalEng.SetLVar("Var.out_file", "");
             _AdtEvalEng.SetLVar("Var.err_file", "");
@@ -366,7 +366,7 @@ namespace Telvovio.Support.AdtScriptEngine
                         // of being treated as false.
                         if (o_val is bool)
                         {
-                            if ((bool)o_val == true)
+                            if ((bool)o_val)
                             {
                                 // The taken ELSEIF is pushed so that the branch now running is
                                 // known to belong to an open IF block; a false ELSEIF pushes
@@ -397,7 +397,7 @@ namespace Telvovio.Support.AdtScriptEngine
                     should_continue = false;
                 }
 
-            } while (prikaz != null && should_continue == true);
+            } while (prikaz != null && should_continue);
 
             _skip_command = old_skip_command;
             return should_continue;
@@ -440,7 +440,7 @@ namespace Telvovio.Support.AdtScriptEngine
                     should_continue = false;
                 }
 
-            } while (prikaz != null && should_continue == true);
+            } while (prikaz != null && should_continue);
 
             _skip_command = old_skip_command;
             return should_continue;
@@ -489,7 +489,7 @@ namespace Telvovio.Support.AdtScriptEngine
                     should_continue = false;
                 }
 
-            } while (prikaz != null && should_continue == true);
+            } while (prikaz != null && should_continue);
 
             _skip_command = old_skip_command;
             return catchType;
@@ -527,7 +527,7 @@ namespace Telvovio.Support.AdtScriptEngine
                     should_continue = false;
                 }
 
-            } while (prikaz != null && should_continue == true);
+            } while (prikaz != null && should_continue);
 
             _skip_command = old_skip_command;
             return should_continue;
@@ -568,7 +568,7 @@ namespace Telvovio.Support.AdtScriptEngine
                 {
                     should_continue = false;
                 }
-            } while (prikaz != null && should_continue == true);
+            } while (prikaz != null && should_continue);
 
             _skip_command = old_skip_command;
             return should_continue;

@@ -138,12 +138,12 @@ namespace Telvovio.Support.AdtScriptEngine
                             GDBException.IsSqlError(ex))
                         {
                             // až pak protože chci nejdříve detekovat rollback-error
-                            var t = new GDBException(21370085, 21300081, this.Database.Setup.ActiveDatabase, ex); ;                                                        
+                            var t = new GDBException(21370085, 21300081, this.Database.Setup.ActiveDatabase, ex);                                                        
                             // A lost connection asks for a retry and skips all further error
                             // handling while reconnects are left. The reconnect then runs at the
                             // top of the next loop pass; after the last one the error is handled
                             // like any other.
-                            if ((int?)t.exceptionCategory == (int)GDBCommon.ErrorCategoryEnum.ConnectionLost && re_count > 0)
+                            if (t.exceptionCategory == GDBCommon.ErrorCategoryEnum.ConnectionLost && re_count > 0)
                             {
                                 obnov_pripojeni = true;
                                 opakuj = true;

@@ -295,24 +295,21 @@ namespace Telvovio.Support.AdtScriptEngine
                                 }
                             }
 
-                            if (v_is_producer == false || v_adt_command == null)
+                            if (!v_is_producer || v_adt_command == null)
                             {
                                 break;
                             }
                         } while (!this.Cancelation_token.IsCancellationRequested);
-                        // CompleteAdding must run on every exit path. Without it, the workers'
-                        // consuming loops would wait forever.
-                        v_fronta_prikazu_p.CompleteAdding();
                     }
                     catch (OperationCanceledException)
                     {
-                        // If Add is cancelled while the queue is full, adding is still completed
-                        // so the workers can finish.
-                        v_fronta_prikazu_p.CompleteAdding();
+                        // If Add is cancelled while the queue is full, the producer just stops.
                     }
                     finally
                     {
-                        // A failed read also completes adding; the exception then reaches WaitAll.
+                        // CompleteAdding must run on every exit path, a failed read included.
+                        // Without it, the workers' consuming loops would wait forever; the read
+                        // exception then reaches WaitAll.
                         v_fronta_prikazu_p.CompleteAdding();
                     }
 
@@ -331,7 +328,7 @@ namespace Telvovio.Support.AdtScriptEngine
                     {
                         // Task ids start at 1. Worker index 0 becomes task_id 1, and with 4
                         // workers the ids are 1..4.
-                        int v_task_id = (int)(((GInt32)a_task_id) + (GInt32)1);
+                        int v_task_id = (GInt32)a_task_id + 1;
                         bool v_co_is_ok = true;
 
                         // jeden processor by měl mít vlastní evaluatio ngine
@@ -360,7 +357,6 @@ namespace Telvovio.Support.AdtScriptEngine
                         {
                             v_gAdt_eng.task_id = v_task_id;
                             v_gAdt_eng.SetLVar("Var.task_id", v_task_id);
-                            v_gAdt_eng.task_id = v_task_id;
 
                             // nekonečná konzumace, skončí na "stop ve frontě"
                             foreach (GAdtCommand v_cmd in v_fronta_prikazu.GetConsumingEnumerable(this.Cancelation_token))
@@ -381,7 +377,7 @@ namespace Telvovio.Support.AdtScriptEngine
                                     v_co_is_ok = this.ExecuteCommand(v_gAdt_eng, v_cmd);
                                 }
 
-                                if (v_co_is_ok == false)
+                                if (!v_co_is_ok)
                                 {
                                     // A command reporting false ends the block: the producer
                                     // and the other workers stop, and the run returns false.
@@ -414,7 +410,7 @@ namespace Telvovio.Support.AdtScriptEngine
                 if (ex.InnerExceptions.Count == 1)
                 {
                     Console.WriteLine($"-- <ERROR> {ex.InnerExceptions[0].Message} {ex.InnerExceptions[0].StackTrace}");
-                    throw (ex.InnerExceptions[0]);
+                    throw ex.InnerExceptions[0];
                 }
                 else
                 {
@@ -422,14 +418,7 @@ namespace Telvovio.Support.AdtScriptEngine
                     // rethrown.
                     foreach (Exception v_ex in ex.Flatten().InnerExceptions)
                     {
-                        if (v_ex is GAdtException)
-                        {
-                            Console.WriteLine($"-- <ERROR> {v_ex.Message} {v_ex.StackTrace}");
-                        }
-                        else
-                        {
-                            Console.WriteLine($"-- <ERROR> {v_ex.Message} {v_ex.StackTrace}");
-                        }
+                        Console.WriteLine($"-- <ERROR> {v_ex.Message} {v_ex.StackTrace}");
                     }
 
                     throw ex.InnerExceptions[0];
@@ -561,13 +550,11 @@ namespace Telvovio.Support.AdtScriptEngine
                         string v_varname2 = "Var.out_param_" + i.ToString();
                         if (v_script_engine.AdtEvalEng.Variables.ContainsKey(v_varname))
                         {
-                            object __var = v_script_engine.AdtEvalEng.Variables[v_varname];
-                            v_adtIncludeResponse.returnValues.Add(__var);
+                            v_adtIncludeResponse.returnValues.Add(v_script_engine.AdtEvalEng.Variables[v_varname]);
                         }
                         else if (v_script_engine.AdtEvalEng.Variables.ContainsKey(v_varname2))
                         {
-                            object __var = v_script_engine.AdtEvalEng.Variables[v_varname2];
-                            v_adtIncludeResponse.returnValues.Add(__var);
+                            v_adtIncludeResponse.returnValues.Add(v_script_engine.AdtEvalEng.Variables[v_varname2]);
                         }
                         else
                         {

@@ -97,30 +97,9 @@ namespace Telvovio.Support.AdtScriptEngine
             return new GAdtSqlEngine(a_AdtEvalEng).Db_List_From_Select(a_prikaz);
         }
 
-        /// <summary>
-        /// Unlike the other wrappers, this one has a try block. Both catch blocks rethrow
-        /// unchanged, so GAdtException and every other exception reach the caller with their
-        /// original stack.
-        /// </summary>
         bool Delej_SqlCommand(GAdtEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
-            // This value is returned only if the command call completes; any exception bypasses
-            // it.
-            bool vysledek = true;//podl odpovedi cline komponenty
-            GAdtSqlEngine sqlEnignee = new GAdtSqlEngine(a_AdtEvalEng);
-            try
-            {
-                vysledek = sqlEnignee.Delej_SqlCommand(a_prikaz);
-            }
-            catch (GAdtException)
-            {
-                throw;
-            }
-            catch (Exception)
-            {
-                throw;
-            }
-            return vysledek;
+            return new GAdtSqlEngine(a_AdtEvalEng).Delej_SqlCommand(a_prikaz);
         }
 
 

@@ -521,7 +521,7 @@ namespace Telvovio.Support.AdtScriptEngine
 
             if (o is Boolean)
             {
-                if ((Boolean)o == true)
+                if ((Boolean)o)
                 {
 
                     // The loop point takes the current if and try stacks, so EXIT and CONTINUE can
@@ -579,7 +579,6 @@ namespace Telvovio.Support.AdtScriptEngine
         /// </summary>
         bool Delej_Continue(GAdtEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
-            bool ret = true;
             if (_while_stack.Count == 0)
             {
                 throw new GAdtInvalidSyntaxException(21370101
@@ -603,7 +602,7 @@ namespace Telvovio.Support.AdtScriptEngine
             _AdtScriptReader.Set_last_char(';');
 
 
-            return ret;
+            return true;
         }
         /// <summary>
         /// Closes a loop body. It pops the loop point and seeks back to the header, where the
@@ -611,7 +610,6 @@ namespace Telvovio.Support.AdtScriptEngine
         /// </summary>
         bool Delej_EndWhile(GAdtCommand a_prikaz)
         {
-            bool ret = true;
 
             if (_while_stack.Count == 0)
             {
@@ -648,7 +646,7 @@ namespace Telvovio.Support.AdtScriptEngine
             _AdtScriptReader.Set_last_char(';');
 
 
-            return ret;
+            return true;
         }
         /// <summary>
         /// Handles IF. A true condition pushes the command onto the if stack. A false one skips to
@@ -717,7 +715,7 @@ namespace Telvovio.Support.AdtScriptEngine
             // sledování ##IF     a hodnoty
             if (o is Boolean)
             {
-                if ((Boolean)o == true)
+                if ((Boolean)o)
                 {
 
                     _if_stack.Push(a_prikaz);
@@ -787,7 +785,6 @@ namespace Telvovio.Support.AdtScriptEngine
 
         bool Delej_EndIf(GAdtCommand a_prikaz)
         {
-            bool ret = true;
 
             if (_if_stack.Count == 0)
             {
@@ -797,16 +794,15 @@ namespace Telvovio.Support.AdtScriptEngine
             }
 
             _if_stack.Pop();
-            return ret;
+            return true;
         }
 
         bool Delej_Try(GAdtEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
-            bool ret = true;
             // The try point takes the loop and if stacks so error handling can restore block
             // nesting when it jumps to CATCH.
             _try_stack.Push(new GTryCatchPoint(a_prikaz, _while_stack, _if_stack));
-            return ret;
+            return true;
         }
 
         /// <summary>
@@ -834,8 +830,7 @@ namespace Telvovio.Support.AdtScriptEngine
 
         bool Delej_EndTry(GAdtEvaluationEngine a_AdtEvalEng, GAdtCommand a_prikaz)
         {
-            bool ret = true;
-            return ret;
+            return true;
         }
 
         /// <summary>

@@ -126,8 +126,7 @@ namespace Telvovio.Support.AdtScriptEngine
 
                     // The expiry is local time now plus the retention days. For example, 150 days
                     // from 1 March gives 29 July.
-                    DateTime expiration_date = DateTime.Now.AddDays(delka_archivace_v_dnech.Value);
-                    dat_exs = expiration_date;
+                    dat_exs = DateTime.Now.AddDays(delka_archivace_v_dnech.Value);
                 }
 
 
