@@ -174,17 +174,15 @@ namespace Telvovio.Support.AdtScriptEngine
                 // and three returned values is a hard error.
                 if (objectVariables.Count != varVariables.Length)
                 {
-                    {
-                        GAdtInvalidArgumentException e1 = new GAdtInvalidArgumentException(
-                                21370074
-                                , 21300115
-                                , a_prikaz
-                                ,objectVariables.Count.ToString(),
-                                varVariables.Length.ToString())
-                        { HardError = true };
+                    GAdtInvalidArgumentException e1 = new GAdtInvalidArgumentException(
+                            21370074
+                            , 21300115
+                            , a_prikaz
+                            ,objectVariables.Count.ToString(),
+                            varVariables.Length.ToString())
+                    { HardError = true };
 
-                        throw e1;
-                    }
+                    throw e1;
                 }
 
                 for (int i = 0; i < objectVariables.Count; i++)
@@ -315,18 +313,16 @@ namespace Telvovio.Support.AdtScriptEngine
                     List<object> values = (List<object>)o;
                     if (values.Count != var_names.Length)
                     {
-                        {
-                            GAdtInvalidArgumentException e1 = new GAdtInvalidArgumentException(
-                                    21370072
-                                    , 21300182
-                                    , a_prikaz
-                                    ,values.Count.ToString(),
-                                    var_names.Length.ToString());
+                        GAdtInvalidArgumentException e1 = new GAdtInvalidArgumentException(
+                                21370072
+                                , 21300182
+                                , a_prikaz
+                                ,values.Count.ToString(),
+                                var_names.Length.ToString());
 
-                            e1.HardError = true;
+                        e1.HardError = true;
 
-                            throw e1;
-                        }
+                        throw e1;
                     }
 
                     for (int i = 0; i < values.Count; i++)
@@ -336,14 +332,12 @@ namespace Telvovio.Support.AdtScriptEngine
                 }
                 else
                 {
-                    {
-                        GAdtInvalidSyntaxException e1 = new GAdtInvalidSyntaxException(
-                                21370073
-                                , 21300114
-                                , a_prikaz,var_names.Length.ToString(),"1");
-                        e1.HardError = true;
-                        throw e1;
-                    }
+                    GAdtInvalidSyntaxException e1 = new GAdtInvalidSyntaxException(
+                            21370073
+                            , 21300114
+                            , a_prikaz,var_names.Length.ToString(),"1");
+                    e1.HardError = true;
+                    throw e1;
                 }
             }
 
@@ -624,16 +618,12 @@ namespace Telvovio.Support.AdtScriptEngine
             {
                 if (_if_stack.Count != whilePoint._if_stack.Count)
                 {
-                    {
-                        throw new GAdtInvalidSyntaxException(21370067, 21300118, a_prikaz);
-                    }
+                    throw new GAdtInvalidSyntaxException(21370067, 21300118, a_prikaz);
                 }
 
                 if (_try_stack.Count != whilePoint._try_stack.Count)
                 {
-                    {
-                        throw new GAdtInvalidSyntaxException(21370068, 21300119, a_prikaz);
-                    }
+                    throw new GAdtInvalidSyntaxException(21370068, 21300119, a_prikaz);
                 }
             }
 
@@ -670,15 +660,13 @@ namespace Telvovio.Support.AdtScriptEngine
             }
             catch (InvalidCastException e)
             {
-                {
-                    GAdtInvalidTypeException e1 = new GAdtInvalidTypeException(
-                                21370132
-                                ,21300203
-                                , a_prikaz
-                                , e.Message)
-                    { HardError = true };
-                    throw e1;
-                }
+                GAdtInvalidTypeException e1 = new GAdtInvalidTypeException(
+                            21370132
+                            ,21300203
+                            , a_prikaz
+                            , e.Message)
+                { HardError = true };
+                throw e1;
             }
             catch (ArgumentException e)
             {
@@ -695,14 +683,12 @@ namespace Telvovio.Support.AdtScriptEngine
             }
             catch (Exception e)
             {
-                {
-                    GAdtException e1 = new GAdtException(21370133
-                            , 21300204
-                            , a_prikaz,
-                            e.Message)
-                    { HardError = true };
-                    throw e1;
-                }
+                GAdtException e1 = new GAdtException(21370133
+                        , 21300204
+                        , a_prikaz,
+                        e.Message)
+                { HardError = true };
+                throw e1;
             }
 
             if (o == null)
@@ -813,12 +799,9 @@ namespace Telvovio.Support.AdtScriptEngine
         {
             if (_try_stack.Count == 0)
             {
-                {
-                    throw new GAdtInvalidSyntaxException(21370099
-                        , 21300198
-                        , a_prikaz, a_prikaz.script_name, a_prikaz.from_line.ToString());
-
-                }
+                throw new GAdtInvalidSyntaxException(21370099
+                    , 21300198
+                    , a_prikaz, a_prikaz.script_name, a_prikaz.from_line.ToString());
 
             }
             _try_stack.Pop();
