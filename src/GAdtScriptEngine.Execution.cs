@@ -476,31 +476,24 @@ namespace Telvovio.Support.AdtScriptEngine
                 {
                     // This runs on every outcome, including rethrows and retries, so the duration
                     // and total variables always reflect the last attempt.
-                    try
+                    long total_millisecond = 0;
+                    long total_sql_millisecond = 0;
+                    lock (total_command_time_obj_lock)
                     {
-                        long total_millisecond = 0;
-                        long total_sql_millisecond = 0;
-                        lock (total_command_time_obj_lock)
-                        {
-                            total_millisecond = Convert.ToInt64(total_command_time.TotalMilliseconds);
-                            total_sql_millisecond = Convert.ToInt64(total_sql_command_time.TotalMilliseconds);
-                        }
-                        a_AdtEvalEng.last_command = a_prikaz;
-                        // A null duration converts to 0, because Convert.ToInt32 of a null
-                        // nullable double gives 0.
-                        a_AdtEvalEng.SetLVar("Var.last_cmd_duration", Convert.ToInt32(a_prikaz.trvani_prikazu?.TotalMilliseconds));
-                        a_AdtEvalEng.SetLVar("Var.last_sql_cmd_duration", Convert.ToInt32(a_prikaz.trvani_prikazu_sql?.TotalMilliseconds));
-                        a_AdtEvalEng.SetGVar("Var.total_cmd_duration", total_millisecond);
-                        a_AdtEvalEng.SetGVar("Var.total_sql_cmd_duration", total_sql_millisecond);
-                        a_AdtEvalEng.SetGVar("Var.last_adt_cmd", a_AdtEvalEng.GetVar("Var.akt_adt_cmd"));
-                        a_AdtEvalEng.SetGVar("Var.last_sql_cmd", a_AdtEvalEng.GetVar("Var.akt_sql_cmd"));
-                        a_AdtEvalEng.SetGVar("Var.akt_adt_cmd", "");
-                        a_AdtEvalEng.SetGVar("Var.akt_sql_cmd", "");
+                        total_millisecond = Convert.ToInt64(total_command_time.TotalMilliseconds);
+                        total_sql_millisecond = Convert.ToInt64(total_sql_command_time.TotalMilliseconds);
                     }
-                    catch
-                    {
-                        throw;
-                    }
+                    a_AdtEvalEng.last_command = a_prikaz;
+                    // A null duration converts to 0, because Convert.ToInt32 of a null
+                    // nullable double gives 0.
+                    a_AdtEvalEng.SetLVar("Var.last_cmd_duration", Convert.ToInt32(a_prikaz.trvani_prikazu?.TotalMilliseconds));
+                    a_AdtEvalEng.SetLVar("Var.last_sql_cmd_duration", Convert.ToInt32(a_prikaz.trvani_prikazu_sql?.TotalMilliseconds));
+                    a_AdtEvalEng.SetGVar("Var.total_cmd_duration", total_millisecond);
+                    a_AdtEvalEng.SetGVar("Var.total_sql_cmd_duration", total_sql_millisecond);
+                    a_AdtEvalEng.SetGVar("Var.last_adt_cmd", a_AdtEvalEng.GetVar("Var.akt_adt_cmd"));
+                    a_AdtEvalEng.SetGVar("Var.last_sql_cmd", a_AdtEvalEng.GetVar("Var.akt_sql_cmd"));
+                    a_AdtEvalEng.SetGVar("Var.akt_adt_cmd", "");
+                    a_AdtEvalEng.SetGVar("Var.akt_sql_cmd", "");
                     // The reconnect after a transaction loss runs after the error handling, so the
                     // reconnect happens even when the error was rethrown.
                     if (dbrolbacknonok)

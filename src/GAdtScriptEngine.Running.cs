@@ -176,50 +176,43 @@ namespace Telvovio.Support.AdtScriptEngine
         public bool Run()
         {
             bool v_is_ok = true;
-            try
+            GAdtCommand v_prikaz = null;
+
+            // The loop ends when there are no more commands or when a command reports false.
+            // Cancellation is checked after every command, even when no command was read.
+            do
             {
-                GAdtCommand v_prikaz = null;
+                v_prikaz = this.ReadNextCommand();
 
-                // The loop ends when there are no more commands or when a command reports false.
-                // Cancellation is checked after every command, even when no command was read.
-                do
+                if (v_prikaz != null)
                 {
-                    v_prikaz = this.ReadNextCommand();
-
-                    if (v_prikaz != null)
+                    if (!this.Cancelation_token.IsCancellationRequested)
                     {
-                        if (!this.Cancelation_token.IsCancellationRequested)
+                        if (v_prikaz.command_type == "COMMENT")
                         {
-                            if (v_prikaz.command_type == "COMMENT")
-                            {
-                                v_is_ok = true;
-                            }
-                            else if (v_prikaz.command_type == "MULTITASK" && v_prikaz.command_text.Contains("START", StringComparison.InvariantCultureIgnoreCase))
-                            {
-                                this._AdtEvalEng.LogAdtCommand(v_prikaz, false);
-                                v_is_ok = this.RunMultiTask(v_prikaz);
-                            }
-                            else
-                            {
-                                v_is_ok = this.ExecuteCommand(this._AdtEvalEng, v_prikaz);
-                            }
+                            v_is_ok = true;
+                        }
+                        else if (v_prikaz.command_type == "MULTITASK" && v_prikaz.command_text.Contains("START", StringComparison.InvariantCultureIgnoreCase))
+                        {
+                            this._AdtEvalEng.LogAdtCommand(v_prikaz, false);
+                            v_is_ok = this.RunMultiTask(v_prikaz);
+                        }
+                        else
+                        {
+                            v_is_ok = this.ExecuteCommand(this._AdtEvalEng, v_prikaz);
                         }
                     }
+                }
 
-                    if (this.Cancelation_token.IsCancellationRequested)
-                    {
-                        // Cancellation ends the run with an exception, not a false return, so
-                        // callers can tell it apart from a normal stop.
-                        throw new OperationCanceledException(
-                            $"Výkon scriptu předčasně ukončen na základě signálu Calcel. {this.script_stack}"
-                            , this.Cancelation_token);
-                    }
-                } while ((v_prikaz != null) && v_is_ok);
-            }
-            catch
-            {
-                throw;
-            }
+                if (this.Cancelation_token.IsCancellationRequested)
+                {
+                    // Cancellation ends the run with an exception, not a false return, so
+                    // callers can tell it apart from a normal stop.
+                    throw new OperationCanceledException(
+                        $"Výkon scriptu předčasně ukončen na základě signálu Calcel. {this.script_stack}"
+                        , this.Cancelation_token);
+                }
+            } while ((v_prikaz != null) && v_is_ok);
 
             return v_is_ok;
         }
