@@ -1,4 +1,3 @@
-using System;
 using Telvovio.General;
 
 namespace Telvovio.Support.AdtScriptEngine
